@@ -1,0 +1,8 @@
+namespace VALRELIO.Entities
+{
+    public enum BackupType
+    {
+        Manual,
+        Automatic
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Concurrent;
+
+namespace VALRELIO.Services
+{
+    public enum LogLevel
+    {
+        Verbose,
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,6 @@
+namespace VALRELIO.Dashboard.Service.Models;
+
+public sealed record DocumentDownload(
+    string FileName,
+    string ContentType,
+    byte[] Content);

@@ -1,0 +1,357 @@
+using VALRELIO.Dashboard.Service.Models;
+using VALRELIO.Entities;
+using GarlaDor.Repositories.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+
+namespace VALRELIO.Dashboard.Service.Services;
+
+
+public sealed class WeeklySelectionService : IWeeklySelectionService
+{
+    private static readonly VALRELIO.Types.Day[] WeekDays =
+    [
+        VALRELIO.Types.Day.Monday,
+        VALRELIO.Types.Day.Tuesday,
+        VALRELIO.Types.Day.Wednesday,
+        VALRELIO.Types.Day.Thursday,
+        VALRELIO.Types.Day.Friday
+    ];
+
+    private readonly IOptionsMonitor<DashboardOptions> _options;
+    private readonly IOnlineParentAppClient _onlineParentAppClient;
+    private readonly LicenseApiKeyService _licenseApiKeyService;
+    private readonly ILogger<WeeklySelectionService> _logger;
+
+    public WeeklySelectionService(
+        IOptionsMonitor<DashboardOptions> options,
+        IOnlineParentAppClient onlineParentAppClient,
+        LicenseApiKeyService licenseApiKeyService,
+        ILogger<WeeklySelectionService> logger)
+    {
+        _options = options;
+        _onlineParentAppClient = onlineParentAppClient;
+        _licenseApiKeyService = licenseApiKeyService;
+        _logger = logger;
+    }
+
+    public async Task<WeeklySelectionOverviewViewModel> GetOverviewAsync(
+        string? schoolClass,
+        string? status,
+        CancellationToken cancellationToken)
+    {
+        var data = await LoadWeeklyDataAsync(cancellationToken);
+
+        var rows = data.Students
+            .Select(student => MapChildRow(student, data.SelectionByCode, data.OfferingsById))
+            .OrderBy(x => x.SchoolClass)
+            .ThenBy(x => x.StudentName)
+            .ToList();
+
+        if (!string.IsNullOrWhiteSpace(schoolClass))
+        {
+            rows = rows
+                .Where(x => x.SchoolClass.Equals(schoolClass, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+        }
+
+        if (status == "abgegeben")
+        {
+            rows = rows.Where(x => x.HasSubmitted).ToList();
+        }
+        else if (status == "offen")
+        {
+            rows = rows.Where(x => !x.HasSubmitted).ToList();
+        }
+
+        var lastUpdate = data.SelectionByCode.Values
+            .Select(x => (DateTime?)x.UpdatedAt)
+            .OrderByDescending(x => x)
+            .FirstOrDefault();
+
+        return new WeeklySelectionOverviewViewModel(
+            SchoolName: GetSchoolName(),
+            RefreshedAt: DateTime.Now,
+            TotalStudents: data.Students.Count,
+            SubmittedCount: data.SelectionByCode.Count,
+            OpenCount: Math.Max(data.Students.Count - data.SelectionByCode.Count, 0),
+            LastUpdateAt: lastUpdate,
+            AvailableClasses: data.Students
+                .Select(x => x.SchoolClass?.Name ?? "-")
+                .Distinct()
+                .OrderBy(x => x)
+                .ToList(),
+            SelectedClass: schoolClass,
+            SelectedStatus: status,
+            Rows: rows);
+    }
+
+    public async Task<WeeklySelectionChildDetailViewModel?> GetChildAsync(
+        int studentId,
+        CancellationToken cancellationToken)
+    {
+        var data = await LoadWeeklyDataAsync(cancellationToken);
+
+        var student = data.Students.FirstOrDefault(x => x.Id == studentId);
+        if (student is null)
+            return null;
+
+        var code = NormalizeCode(student.OnlineRegistrationCode);
+        data.SelectionByCode.TryGetValue(code, out var selection);
+        var selectedIds = selection?.SelectedOfferingIds?.ToHashSet() ?? [];
+
+        var days = WeekDays
+            .Select(day => new WeeklySelectionDayViewModel(
+                DayShortName: DayShortName(day),
+                DayName: DayName(day),
+                Offerings: selectedIds
+                    .Select(id => data.OfferingsById.TryGetValue(id, out var offering)
+                        ? MapOffering(offering)
+                        : UnknownOffering(id))
+                    .Where(x => x.IsUnknown || data.OfferingsById[x.OfferingId].Day == day)
+                    .OrderBy(x => x.Type)
+                    .ThenBy(x => x.Time)
+                    .ThenBy(x => x.Acronym)
+                    .ToList()))
+            .ToList();
+
+        return new WeeklySelectionChildDetailViewModel(
+            StudentId: student.Id,
+            StudentName: StudentName(student),
+            SchoolClass: student.SchoolClass?.Name ?? "-",
+            StudentCode: string.IsNullOrWhiteSpace(student.OnlineRegistrationCode)
+                ? "kein Code"
+                : student.OnlineRegistrationCode,
+            HasCode: !string.IsNullOrWhiteSpace(student.OnlineRegistrationCode),
+            HasSubmitted: selection is not null,
+            LastUpdateAt: selection?.UpdatedAt,
+            Days: days);
+    }
+
+    private async Task<WeeklySelectionData> LoadWeeklyDataAsync(CancellationToken cancellationToken)
+    {
+        var options = _options.CurrentValue;
+        var databasePath = DashboardDatabaseAccess.NormalizePath(options.DatabasePath);
+
+        _logger.LogInformation(
+            "Wochenübersicht wird geladen. DatabasePath={DatabasePath}, IsUncPath={IsUncPath}, NetworkCredentialsConfigured={NetworkCredentialsConfigured}",
+            databasePath,
+            DashboardDatabaseAccess.IsUncPath(databasePath),
+            !string.IsNullOrWhiteSpace(options.DatabaseNetworkUsername));
+
+        try
+        {
+            return await DashboardDatabaseAccess.RunWithConfiguredIdentityAsync(options, databasePath, async () =>
+            {
+            if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath))
+            {
+                _logger.LogWarning(
+                    "Datenbank für Wochenübersicht ist nicht erreichbar oder nicht konfiguriert. DatabasePath={DatabasePath}",
+                    databasePath);
+
+                return WeeklySelectionData.Empty;
+            }
+
+            var contextOptions = new DbContextOptionsBuilder<ApplicationDbContext>()
+                .UseSqlite(DashboardDatabaseAccess.BuildConnectionString(databasePath))
+                .Options;
+
+            await using var context = new ApplicationDbContext(contextOptions);
+
+            var students = await context.Students.IgnoreAutoIncludes()
+                .Include(s => s.SchoolClass)
+                .AsNoTracking()
+                .Where(s => s.SchoolClass == null || !s.SchoolClass.Absent)
+                .OrderBy(s => s.SchoolClass.Name)
+                .ThenBy(s => s.LastName)
+                .ThenBy(s => s.FirstName)
+                .ToListAsync(cancellationToken);
+
+            var offerings = await context.Offerings.IgnoreAutoIncludes()
+                .Include(o => o.Teacher)
+                .AsNoTracking()
+                .OrderBy(o => o.Day)
+                .ThenBy(o => o.OfferingType)
+                .ThenBy(o => o.Acronym)
+                .ToListAsync(cancellationToken);
+
+            IReadOnlyList<ParentSelectionDto> selections;
+            try
+            {
+                selections = await _onlineParentAppClient.GetParentSelectionsAsync(cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogWarning(ex, "Online-Wochenwahlen konnten nicht geladen werden. Wochenübersicht nutzt nur lokale Daten.");
+                selections = [];
+            }
+
+            _logger.LogInformation(
+                "Wochenübersicht erfolgreich geladen. Students={StudentCount}, Offerings={OfferingCount}, OnlineSelections={OnlineSelectionCount}",
+                students.Count,
+                offerings.Count,
+                selections.Count);
+
+            return new WeeklySelectionData(
+                Students: students,
+                OfferingsById: offerings.ToDictionary(x => x.Id),
+                SelectionByCode: selections
+                    .GroupBy(x => NormalizeCode(x.StudentCode))
+                    .ToDictionary(x => x.Key, x => x.OrderByDescending(s => s.UpdatedAt).First()));
+            });
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex,
+                "Wochenübersicht konnte nicht geladen werden. DatabasePath={DatabasePath}",
+                databasePath);
+
+            return WeeklySelectionData.Empty;
+        }
+    }
+
+    private WeeklySelectionChildRowViewModel MapChildRow(
+        Student student,
+        IReadOnlyDictionary<string, ParentSelectionDto> selectionByCode,
+        IReadOnlyDictionary<int, Offering> offeringsById)
+    {
+        var code = NormalizeCode(student.OnlineRegistrationCode);
+        selectionByCode.TryGetValue(code, out var selection);
+        var selectedIds = selection?.SelectedOfferingIds?.ToHashSet() ?? [];
+
+        var days = WeekDays.Select(day =>
+        {
+            var names = selectedIds
+                .Where(offeringsById.ContainsKey)
+                .Select(id => offeringsById[id])
+                .Where(offering => offering.Day == day)
+                .OrderBy(offering => offering.OfferingType)
+                .ThenBy(offering => offering.Acronym)
+                .Select(offering => offering.Acronym)
+                .ToList();
+
+            return new WeeklySelectionDaySummaryViewModel(
+                DayShortName(day),
+                DayName(day),
+                names);
+        }).ToList();
+
+        return new WeeklySelectionChildRowViewModel(
+            StudentId: student.Id,
+            StudentName: StudentName(student),
+            SchoolClass: student.SchoolClass?.Name ?? "-",
+            StudentCode: string.IsNullOrWhiteSpace(student.OnlineRegistrationCode)
+                ? "kein Code"
+                : student.OnlineRegistrationCode,
+            HasCode: !string.IsNullOrWhiteSpace(student.OnlineRegistrationCode),
+            HasSubmitted: selection is not null,
+            LastUpdateAt: selection?.UpdatedAt,
+            Days: days);
+    }
+
+    private static WeeklySelectionOfferingViewModel MapOffering(Offering offering)
+    {
+        return new WeeklySelectionOfferingViewModel(
+            OfferingId: offering.Id,
+            Acronym: offering.Acronym,
+            Name: offering.Name,
+            TypeLabel: OfferingTypeLabel(offering.OfferingType),
+            TimeRange: OfferingTimeRange(offering),
+            Room: offering.Room ?? "-",
+            Teacher: TeacherName(offering.Teacher),
+            IsUnknown: false);
+    }
+
+    private static WeeklySelectionOfferingViewModel UnknownOffering(int offeringId)
+    {
+        return new WeeklySelectionOfferingViewModel(
+            OfferingId: offeringId,
+            Acronym: "?",
+            Name: $"Nicht mehr vorhandenes Angebot ({offeringId})",
+            TypeLabel: "Unbekannt",
+            TimeRange: "-",
+            Room: "-",
+            Teacher: "-",
+            IsUnknown: true);
+    }
+
+    private string GetSchoolName()
+    {
+        return _licenseApiKeyService.GetLicenseOwner() ?? "Ganztagsplaner";
+    }
+
+    private static string NormalizeCode(string? code)
+    {
+        return (code ?? "").Trim().ToUpperInvariant();
+    }
+
+    private static string StudentName(Student student)
+    {
+        return $"{student.FirstName} {student.LastName}".Trim();
+    }
+
+    private static string TeacherName(Teacher? teacher)
+    {
+        if (teacher is null)
+            return "-";
+
+        return string.IsNullOrWhiteSpace(teacher.FullName)
+            ? teacher.Name
+            : teacher.FullName;
+    }
+
+    private static string DayName(VALRELIO.Types.Day day) => day switch
+    {
+        VALRELIO.Types.Day.Monday => "Montag",
+        VALRELIO.Types.Day.Tuesday => "Dienstag",
+        VALRELIO.Types.Day.Wednesday => "Mittwoch",
+        VALRELIO.Types.Day.Thursday => "Donnerstag",
+        VALRELIO.Types.Day.Friday => "Freitag",
+        _ => "-"
+    };
+
+    private static string DayShortName(VALRELIO.Types.Day day) => day switch
+    {
+        VALRELIO.Types.Day.Monday => "Mo",
+        VALRELIO.Types.Day.Tuesday => "Di",
+        VALRELIO.Types.Day.Wednesday => "Mi",
+        VALRELIO.Types.Day.Thursday => "Do",
+        VALRELIO.Types.Day.Friday => "Fr",
+        _ => "-"
+    };
+
+    private static string OfferingTimeRange(Offering offering)
+    {
+        return offering.OfferingType switch
+        {
+            VALRELIO.Types.OfferingType.Supervision => "12:15 - 13:00",
+            VALRELIO.Types.OfferingType.Meal => "13:00 - 13:45",
+            VALRELIO.Types.OfferingType.Workshop => "13:45 - 14:30",
+            VALRELIO.Types.OfferingType.LessonEvaluation => "14:30 - 15:30",
+            _ => "-"
+        };
+    }
+
+    private static string OfferingTypeLabel(VALRELIO.Types.OfferingType offeringType)
+    {
+        return offeringType switch
+        {
+            VALRELIO.Types.OfferingType.Supervision => "Betreuung",
+            VALRELIO.Types.OfferingType.Meal => "Mittagessen",
+            VALRELIO.Types.OfferingType.Workshop => "Lernzeit",
+            VALRELIO.Types.OfferingType.LessonEvaluation => "AG-Angebot",
+            _ => offeringType.ToString()
+        };
+    }
+
+    private sealed record WeeklySelectionData(
+        IReadOnlyList<Student> Students,
+        IReadOnlyDictionary<int, Offering> OfferingsById,
+        IReadOnlyDictionary<string, ParentSelectionDto> SelectionByCode)
+    {
+        public static WeeklySelectionData Empty { get; } = new(
+            Array.Empty<Student>(),
+            new Dictionary<int, Offering>(),
+            new Dictionary<string, ParentSelectionDto>());
+    }
+}
