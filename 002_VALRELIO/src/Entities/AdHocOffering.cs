@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
-using static VALRELIO.Types;
+using VALRELIO.Types;
 
 namespace VALRELIO.Entities
 {

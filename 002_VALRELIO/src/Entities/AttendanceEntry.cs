@@ -5,7 +5,7 @@
  */
 using System;
 using System.ComponentModel.DataAnnotations;
-using static VALRELIO.Types;
+using VALRELIO.Types;
 
 namespace VALRELIO.Entities
 {

@@ -6,7 +6,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using static VALRELIO.Types;
 
 namespace VALRELIO.Entities
 {

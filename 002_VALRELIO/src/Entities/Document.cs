@@ -156,4 +156,23 @@ namespace VALRELIO.Entities
         {
         }
     }
+
+    public class DocumentInfo
+    {
+        public int Id { get; set; }
+        public string Title { get; set; } = string.Empty;
+        public string FileName { get; set; } = string.Empty;
+        public string ContentType { get; set; } = string.Empty;
+        public long FileSize { get; set; }
+        public int Scope { get; set; }
+        public int? SchoolClassId { get; set; }
+        public int? OfferingId { get; set; }
+        public int? StudentId { get; set; }
+        public bool IsInternal { get; set; }
+        public string OnlineDocumentId { get; set; }
+        public DateTime? OnlinePublishedAt { get; set; }
+        public string Note { get; set; }
+        public string CreatedBy { get; set; } = string.Empty;
+        public DateTime CreatedAt { get; set; }
+    }
 }

@@ -143,7 +143,7 @@ public static class PersistenceServiceExtensions
     /// <see cref="ApplySqliteOptimizationsAsync"/> im Reconnect-Modus neu geöffnet.
     /// Gibt false zurück, wenn kein WebDAV-Pfad vorliegt oder der Zyklus fehlschlägt.
     /// </summary>
-    public static async Task<bool> CycleWebDavConnectionAsync(DbContext context, ILogger? logger = null)
+    public static async Task<bool> CycleWebDavConnectionAsync(this DbContext context, ILogger? logger = null)
     {
         try
         {
@@ -465,7 +465,7 @@ public static class PersistenceServiceExtensions
         services.AddScoped<Repository<VALRELIO.Entities.AdHocOffering, ApplicationDbContext>>();
 
         // Optimistic Locking Manager registrieren (Transient)
-        services.AddTransient<OptimisticLockingManager>();
+        services.AddTransient(sp => new OptimisticLockingManager(sp.GetRequiredService<ApplicationDbContext>(), sp.GetRequiredService<ILogger<OptimisticLockingManager>>()));
 
         #endregion
 
@@ -545,7 +545,7 @@ public static class PersistenceServiceExtensions
         services.AddScoped<Repository<VALRELIO.Entities.AdHocOffering, ApplicationDbContext>>();
 
         // Optimistic Locking Manager registrieren (Transient)
-        services.AddTransient<OptimisticLockingManager>();
+        services.AddTransient(sp => new OptimisticLockingManager(sp.GetRequiredService<ApplicationDbContext>(), sp.GetRequiredService<ILogger<OptimisticLockingManager>>()));
 
         #endregion
 

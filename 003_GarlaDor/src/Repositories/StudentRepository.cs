@@ -256,6 +256,8 @@ public class StudentRepository : Repository<Student, ApplicationDbContext>
 
             var courseRecords = await _context.CourseRecords.Where(r => r.StudentId == id).ToListAsync();
             _context.CourseRecords.RemoveRange(courseRecords);
+
+            await _context.SaveChangesAsync();
         }
         catch (Exception e)
         {

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Data.Common;
-using GarlaDor.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -12,15 +11,6 @@ namespace GarlaDor.Services;
 /// </summary>
 public partial class SchemaUpgradeService
 {
-    private readonly ApplicationDbContext _applicationDbContext;
-    private readonly ILogger<SchemaUpgradeService> _logger;
-
-    public SchemaUpgradeService(ApplicationDbContext applicationDbContext, ILogger<SchemaUpgradeService> logger)
-    {
-        _applicationDbContext = applicationDbContext;
-        _logger = logger;
-    }
-
     /// <summary>
     /// Stellt sicher, dass die OfferingSchoolClasses-Tabelle existiert.
     /// Erstellt sie bei Bedarf.

@@ -1,4 +1,3 @@
-using GarlaDor.Planning;
 using GarlaDor.Repositories.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -35,22 +34,24 @@ public partial class SchemaUpgradeService
             await EnsureTeacherColorColumnAsync();
             await EnsureTeacherFullNameColumnAsync();
             await EnsureTeacherHrColumnsAsync();
-            await EnsureTeacherDocumentsTableAsync();
+            await EnsureTeacherDocumentsTableExists();
             await EnsureOfferingSchoolClassesTableAsync();
-            await EnsureContactInformationTableAsync();
-            await EnsureOfferingTypeLabelsTableAsync();
-            await EnsureAdHocOfferingsTableAsync();
+            await EnsureContactInformationTableExistsAsync();
+            await EnsureNewTablesExistAsync();
+            await EnsureAdHocOfferingsTableExistsAsync();
             await EnsureAdHocOfferingEmojiColumnAsync();
-            await EnsureAdHocOfferingTypeColumnAsync();
+            await EnsureOfferingTypeColumnAsync();
             await EnsureAdHocOfferingSchoolClassesTableAsync();
-            await EnsureAttendanceEntriesTableAsync();
-            await EnsurePickupAuthorizationsTableAsync();
-            await EnsureCourseRecordsTableAsync();
+            await EnsureAttendanceTableExistsAsync();
+            await EnsurePickupAuthorizationsTableExistsAsync();
+            await EnsureCourseRecordsTableExistsAsync();
             await EnsureDayReassignmentsTableAsync();
             await EnsureDocumentsTableAsync();
-            await EnsureAppSettingsTableAsync();
-            await EnsureAppSettingsAllowAgWishRankingColumnAsync();
-            await EnsureAppSettingsSingletonRowAsync();
+            await EnsureEmailLogsTableAsync();
+            await EnsureDashboardUsersTableAsync();
+            await EnsureAppSettingsTableExistsAsync();
+            await EnsureCriticalColumnsExistAsync();
+            await EnsureSingletonRowExistsAsync();
             await EnsureParticipationsWithoutRedundantAssignmentsAsync();
         }
         catch (Exception ex)
@@ -156,45 +157,6 @@ public partial class SchemaUpgradeService
             }
 
             await RedundantParticipationRepair.RepairAsync(connection, null, _logger);
-        }
-        finally
-        {
-            if (connection is not null)
-            {
-                await connection.DisposeAsync();
-            }
-        }
-    }
-
-    private async Task EnsureTableExistsAsync(string tableName, string createSql)
-    {
-        var connection = _applicationDbContext.Database.GetDbConnection();
-        try
-        {
-            if (connection.State != ConnectionState.Open)
-            {
-                await connection.OpenAsync();
-            }
-
-            using var command = connection.CreateCommand();
-            command.CommandText = "SELECT 1 FROM sqlite_master WHERE type = 'table' AND name = @name LIMIT 1";
-            var parameter = command.CreateParameter();
-            parameter.ParameterName = "@name";
-            parameter.Value = tableName;
-            command.Parameters.Add(parameter);
-
-            var existsValue = await command.ExecuteScalarAsync();
-            if (existsValue is not null && existsValue != DBNull.Value)
-            {
-                _logger.LogDebug("Tabelle {Table} existiert bereits", tableName);
-                return;
-            }
-
-            _logger.LogInformation("Tabelle {Table} fehlt – wird neu angelegt", tableName);
-
-            using var createCommand = connection.CreateCommand();
-            createCommand.CommandText = createSql;
-            await createCommand.ExecuteNonQueryAsync();
         }
         finally
         {
@@ -491,43 +453,6 @@ CREATE TABLE CourseRecords (
 )");
     }
 
-    private async Task EnsureDayReassignmentsTableAsync()
-    {
-        await EnsureTableExistsAsync("DayReassignments", @"
-CREATE TABLE DayReassignments (
-    Id INTEGER NOT NULL,
-    StudentId INT NOT NULL,
-    SchoolYear nvarchar(4000) NOT NULL,
-    Year INT NOT NULL,
-    Week INT NOT NULL,
-    FromDay INT NOT NULL,
-    ToDay INT NOT NULL,
-    Note nvarchar(4000),
-    Source INT NOT NULL DEFAULT 1,
-    RowVersion INTEGER DEFAULT 1,
-    CONSTRAINT ""PK_dbo.DayReassignments"" PRIMARY KEY(Id),
-    UNIQUE(StudentId, SchoolYear, Year, Week),
-    FOREIGN KEY(StudentId) REFERENCES Students(Id) ON DELETE CASCADE
-)");
-    }
-
-    private async Task EnsureDocumentsTableAsync()
-    {
-        await EnsureTableExistsAsync("ChildDocuments", @"
-CREATE TABLE ChildDocuments (
-    Id INTEGER NOT NULL,
-    StudentId INT NOT NULL,
-    FileName nvarchar(4000) NOT NULL,
-    MimeType nvarchar(4000),
-    Description nvarchar(4000),
-    Content BLOB NOT NULL,
-    UploadedAt TEXT NOT NULL,
-    RowVersion INTEGER DEFAULT 1,
-    CONSTRAINT ""PK_dbo.ChildDocuments"" PRIMARY KEY(Id),
-    FOREIGN KEY(StudentId) REFERENCES Students(Id) ON DELETE CASCADE
-)");
-    }
-
     private async Task EnsureOfferingTypeLabelsTableAsync()
     {
         await EnsureTableExistsAsync("OfferingTypeLabels", @"
@@ -596,5 +521,71 @@ CREATE TABLE AppSettings (
             "AppSettings",
             "AllowAgWishRanking",
             "ALTER TABLE AppSettings ADD COLUMN AllowAgWishRanking INTEGER NOT NULL DEFAULT 0");
+    }
+
+    private async Task EnsureColumnExistsAsync(string tableName, string columnName, string alterSql)
+    {
+        var connection = _applicationDbContext.Database.GetDbConnection();
+        if (connection.State != ConnectionState.Open)
+        {
+            await connection.OpenAsync();
+        }
+
+        await using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "SELECT 1 FROM pragma_table_info(@tbl) WHERE name = @col LIMIT 1";
+            var tableParameter = command.CreateParameter();
+            tableParameter.ParameterName = "@tbl";
+            tableParameter.Value = tableName;
+            command.Parameters.Add(tableParameter);
+            var columnParameter = command.CreateParameter();
+            columnParameter.ParameterName = "@col";
+            columnParameter.Value = columnName;
+            command.Parameters.Add(columnParameter);
+
+            var existsValue = await command.ExecuteScalarAsync();
+            if (existsValue is not null && existsValue != DBNull.Value)
+            {
+                _logger.LogDebug("Spalte {Column} in {Table} existiert bereits", columnName, tableName);
+                return;
+            }
+        }
+
+        _logger.LogInformation("Spalte {Column} in {Table} fehlt – wird hinzugefügt", columnName, tableName);
+        await using var alterCommand = connection.CreateCommand();
+        alterCommand.CommandText = alterSql;
+        await alterCommand.ExecuteNonQueryAsync();
+    }
+
+    private async Task EnsureEmailLogsTableAsync()
+    {
+        await EnsureTableExistsAsync("EmailLogs", @"
+CREATE TABLE EmailLogs (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    SentAt TEXT NOT NULL,
+    RecipientEmail TEXT,
+    RecipientName TEXT,
+    Subject TEXT,
+    EmailType TEXT,
+    Success INTEGER NOT NULL DEFAULT 0,
+    ErrorMessage TEXT,
+    StudentId INTEGER,
+    TestMode INTEGER NOT NULL DEFAULT 0,
+    FOREIGN KEY (StudentId) REFERENCES Students(Id) ON DELETE SET NULL
+)");
+    }
+
+    private async Task EnsureDashboardUsersTableAsync()
+    {
+        await EnsureTableExistsAsync("DashboardUsers", @"
+CREATE TABLE DashboardUsers (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    LoginName TEXT NOT NULL UNIQUE COLLATE NOCASE,
+    DisplayName TEXT NOT NULL,
+    PasswordHash TEXT NOT NULL,
+    Role TEXT NOT NULL,
+    CreatedAt TEXT NOT NULL,
+    UpdatedAt TEXT NOT NULL
+)");
     }
 }

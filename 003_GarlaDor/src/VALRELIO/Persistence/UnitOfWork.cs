@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using VALRELIO.Entities;
-using GTPCommon;
 using GarlaDor.Extensions;
 using GarlaDor.Repositories;
 using GarlaDor.Repositories.Context;
