@@ -3,6 +3,7 @@ using GarlaDor.Repositories;
 using GarlaDor.Repositories.Context;
 using GarlaDor.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -1258,7 +1259,6 @@ namespace VALRELIO.Services
                     // Student löschen
                     await service.DeleteStudentAsync(student.Id);
                 });
-                RaiseStudentsChanged("Delete");
                 
                 _logger.LogInformation("Successfully deleted student {StudentName} with all participations", 
                     student.FirstName + " " + student.LastName);
@@ -1311,7 +1311,11 @@ namespace VALRELIO.Services
                 // Atomar alle Teilnahmen löschen und alles in einer Transaktion verarbeiten
                 await RunInTransactionAsync(async (service) =>
                 {
-                    await service.ClearAllParticipationsAsync();
+                    await service.ExecuteAdvancedOperationAsync(async context =>
+                    {
+                        context.Participations.RemoveRange(await context.Participations.ToListAsync());
+                        await context.SaveChangesAsync();
+                    });
                     
                     if (performClassChange)
                     {
@@ -1488,10 +1492,11 @@ namespace VALRELIO.Services
                 await ExecuteAdvancedOperationAsync(async context =>
                 {
                     // Zugriff auf die zugrundeliegende DbConnection
-                    using var connection = context.Database.GetDbConnection();
-                    await connection.OpenAsync();
+                    var connection = context.Database.GetDbConnection();
+                    await context.Database.OpenConnectionAsync();
                     
                     using var command = connection.CreateCommand();
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
                     command.CommandText = sqlQuery;
                     command.CommandTimeout = 30; // 30 Sekunden Timeout
                     
@@ -1553,10 +1558,11 @@ namespace VALRELIO.Services
                 var rowsAffected = await ExecuteAdvancedOperationAsync(async context =>
                 {
                     // Zugriff auf die zugrundeliegende DbConnection
-                    using var connection = context.Database.GetDbConnection();
-                    await connection.OpenAsync();
+                    var connection = context.Database.GetDbConnection();
+                    await context.Database.OpenConnectionAsync();
                     
                     using var command = connection.CreateCommand();
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
                     command.CommandText = sqlCommand;
                     // Lange Imports (viele Kinder/Zuteilungen) brauchen entsprechend Luft.
                     command.CommandTimeout = sqlCommand.Length > 8000 ? 300 : 30;
@@ -1716,6 +1722,7 @@ namespace VALRELIO.Services
                 return await ExecuteAdvancedOperationAsync(async context =>
                 {
                     var tables = new List<string>();
+                    await context.Database.OpenConnectionAsync();
                     
                     using var command = context.Database.GetDbConnection().CreateCommand();
                     command.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%' ORDER BY name;";

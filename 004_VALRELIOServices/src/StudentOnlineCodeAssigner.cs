@@ -32,7 +32,7 @@ namespace VALRELIO.Services
             var changed = new List<Student>();
             foreach (Student student in list)
             {
-                if (string.IsNullOrEmpty(student.OnlineRegistrationCode))
+                if (string.IsNullOrWhiteSpace(student.OnlineRegistrationCode))
                 {
                     string code = generateUniqueCode(used.Contains);
                     used.Add(Normalize(code));  // avoid duplicate codes within the batch

@@ -79,6 +79,13 @@ public class Repository<TEntity, TContext> : IRepository<TEntity>
 
     public virtual async Task DeleteAsync(int id)
     {
+        // Lokal getrackte (ggf. veraltete) Instanz lösen, damit frisch aus der Datenbank gelöscht wird.
+        var tracked = _dbSet.Local.FirstOrDefault(e => e.Id == id);
+        if (tracked != null)
+        {
+            _context.Entry(tracked).State = EntityState.Detached;
+        }
+
         var entity = await _dbSet.FindAsync(id);
         if (entity != null)
         {
