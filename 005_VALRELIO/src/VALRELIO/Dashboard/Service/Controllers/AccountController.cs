@@ -25,7 +25,7 @@ public sealed class AccountController : Controller
     // der angegebene Anmeldename nicht existiert, damit die Antwortzeit nicht
     // verrät, welche Anmeldenamen im System vorhanden sind.
     private static readonly string UnknownUserPasswordHash =
-        DashboardPasswordHasher.Hash(Guid.NewGuid().ToString("N"));
+        PasswordHasher.Hash(Guid.NewGuid().ToString("N"));
 
     private readonly DashboardUserStore _userStore;
     private readonly LoginThrottle _loginThrottle;
@@ -85,7 +85,7 @@ public sealed class AccountController : Controller
         await _loginThrottle.DelayAsync(throttleKey, cancellationToken);
 
         var user = await _userStore.FindByLoginNameAsync(model.LoginName, cancellationToken);
-        var passwordOk = DashboardPasswordHasher.Verify(
+        var passwordOk = PasswordHasher.Verify(
             password,
             user?.PasswordHash ?? UnknownUserPasswordHash);
         if (user is null || !passwordOk)
@@ -188,7 +188,7 @@ public sealed class AccountController : Controller
 
         var loginName = User.FindFirst("valrelio:login")?.Value ?? "";
         var user = await _userStore.FindByLoginNameAsync(loginName, cancellationToken);
-        var currentOk = DashboardPasswordHasher.Verify(
+        var currentOk = PasswordHasher.Verify(
             currentPassword,
             user?.PasswordHash ?? UnknownUserPasswordHash);
         if (user is null || !currentOk)
@@ -203,7 +203,7 @@ public sealed class AccountController : Controller
 
         var updated = await _userStore.UpdatePasswordHashAsync(
             user.Id,
-            DashboardPasswordHasher.Hash(newPassword),
+            PasswordHasher.Hash(newPassword),
             cancellationToken);
         if (!updated)
         {

@@ -83,7 +83,7 @@ namespace VALRELIO.Dashboard.Service.Controllers
                 return Back(false, passwordError);
             }
 
-            var result = await _userStore.CreateAsync(login, display, DashboardPasswordHasher.Hash(password), selectedRole, cancellationToken);
+            var result = await _userStore.CreateAsync(login, display, PasswordHasher.Hash(password), selectedRole, cancellationToken);
 
             if (result.Success)
             {
@@ -161,7 +161,7 @@ namespace VALRELIO.Dashboard.Service.Controllers
                 return Back(false, "Dieser Benutzer existiert nicht mehr. Bitte laden Sie die Seite neu.");
             }
 
-            var updated = await _userStore.UpdatePasswordHashAsync(userId, DashboardPasswordHasher.Hash(password), cancellationToken);
+            var updated = await _userStore.UpdatePasswordHashAsync(userId, PasswordHasher.Hash(password), cancellationToken);
             if (!updated)
             {
                 return Back(false, "Das Passwort konnte nicht gespeichert werden. Bitte versuchen Sie es erneut.", keepEditorOpenFor: userId);

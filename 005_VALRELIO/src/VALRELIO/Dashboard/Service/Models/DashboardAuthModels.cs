@@ -6,10 +6,10 @@ namespace VALRELIO.Dashboard.Service.Models
     public static class DashboardClaimTypes
     {
         /// <summary>The login name of the account (for log messages).</summary>
-        public const string LoginName = "gtp:login";
+        public const string LoginName = "valrelio:login";
 
         /// <summary>Present on the Gast (guest) login.</summary>
-        public const string Guest = "gtp:guest";
+        public const string Guest = "valrelio:guest";
     }
 
     /// <summary>

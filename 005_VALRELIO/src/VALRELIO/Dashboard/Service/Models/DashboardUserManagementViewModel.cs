@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using VALRELIO.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace VALRELIO.Dashboard.Service.Models;

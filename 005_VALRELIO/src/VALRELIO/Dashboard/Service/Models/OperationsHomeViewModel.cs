@@ -1,4 +1,3 @@
-using VALRELIO.Data.Models;
 
 #nullable enable
 namespace VALRELIO.Dashboard.Service.Models;

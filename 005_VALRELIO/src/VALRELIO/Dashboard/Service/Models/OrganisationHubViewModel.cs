@@ -6,12 +6,4 @@ namespace VALRELIO.Dashboard.Service.Models
         string SchoolName,
         DateTime DataTimestamp,
         OperationsKpiViewModel Kpis);
-
-    public sealed record OperationsKpiViewModel(
-        int ActiveStudentsCount,
-        int TeachersOnShiftCount,
-        int UnassignedStudentsCount,
-        int PendingPickupsCount,
-        int ActiveGroupsCount,
-        int ActiveOfferingsCount);
 }

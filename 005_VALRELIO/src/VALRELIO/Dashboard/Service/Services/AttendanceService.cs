@@ -119,7 +119,7 @@ public sealed class AttendanceService : IAttendanceService
                     var key = StatusKey(entry?.Status);
                     return new AttendanceRowViewModel(
                         StudentId: student.Id,
-                        Name: $"{student.FirstName} {student.LastName}".Trim(),
+                        StudentName: $"{student.FirstName} {student.LastName}".Trim(),
                         SchoolClass: student.SchoolClass?.Name ?? "-",
                         StatusKey: key,
                         StatusLabel: StatusLabel(key),
@@ -128,9 +128,9 @@ public sealed class AttendanceService : IAttendanceService
                         RecordedBy: string.IsNullOrWhiteSpace(entry?.RecordedBy) ? null : entry!.RecordedBy,
                         RecordedAt: entry?.RecordedAt,
                         Note: note?.Note,
-                        NoteBy: note?.RecordedBy,
-                        NoteAt: note?.RecordedAt,
-                        Pickups: pickups ?? (IReadOnlyList<AttendancePickupContact>)Array.Empty<AttendancePickupContact>(),
+                        NoteRecordedBy: note?.RecordedBy,
+                        NoteRecordedAt: note?.RecordedAt,
+                        PickupContacts: pickups ?? (IReadOnlyList<AttendancePickupContact>)Array.Empty<AttendancePickupContact>(),
                         AdHocOfferingId: adHoc?.ExternalId,
                         AdHocOfferingLabel: adHoc?.Label,
                         AdHocOfferingDetail: adHoc?.Detail,
@@ -190,7 +190,7 @@ public sealed class AttendanceService : IAttendanceService
 
                 return new AttendanceOverviewViewModel(
                     SchoolName: GetSchoolName(),
-                    RefreshedAt: DateTime.Now,
+                    DataTimestamp: DateTime.Now,
                     DatabaseAvailable: true,
                     TableAvailable: true,
                     PresentCount: presentCount,
@@ -198,14 +198,14 @@ public sealed class AttendanceService : IAttendanceService
                     PickedUpCount: pickedUpCount,
                     UnrecordedCount: unrecordedCount,
                     SchoolClasses: schoolClasses,
-                    Offerings: todaysOfferings,
-                    AdHocOfferings: adHocOfferingsToday,
-                    SelectedSchoolClass: schoolClass,
-                    SelectedStatus: status,
-                    SelectedOffering: offering,
-                    SelectedAdHocOffering: adHocOffering,
-                    AdHocTotalCount: adHocTotalCount,
-                    Rows: rows);
+                    TodaysOfferings: todaysOfferings,
+                    TodaysAdHocOfferings: adHocOfferingsToday,
+                    ActiveClass: schoolClass,
+                    ActiveStatus: status,
+                    ActiveOffering: offering,
+                    ActiveAdHocOffering: adHocOffering,
+                    UnselectedAdHocCount: adHocTotalCount,
+                    Children: rows);
             });
 
             return model;
@@ -223,7 +223,7 @@ public sealed class AttendanceService : IAttendanceService
         if (string.IsNullOrWhiteSpace(recordedBy))
         {
             return new AttendanceUpdateResult(
-                DatabaseAvailable: false,
+                Success: false,
                 Message: "Bitte geben Sie Ihren Namen an, bevor Sie einen Status setzen.",
                 Row: null,
                 Counts: null);
@@ -235,16 +235,16 @@ public sealed class AttendanceService : IAttendanceService
         var isReset = statusKey == StatusReset;
         var parsedStatus = statusKey switch
         {
-            StatusPresent => (AttendanceStatus?)AttendanceStatus.Present,
-            StatusAbsent => AttendanceStatus.Absent,
-            StatusPickedUp => AttendanceStatus.PickedUp,
+            StatusPresent => (AttendanceStatus?)AttendanceStatus.PRESENT,
+            StatusAbsent => AttendanceStatus.ABSENT,
+            StatusPickedUp => AttendanceStatus.PICKED_UP,
             _ => (AttendanceStatus?)null
         };
 
         if (!isReset && !parsedStatus.HasValue)
         {
             return new AttendanceUpdateResult(
-                DatabaseAvailable: false,
+                Success: false,
                 Message: "Unbekannter Anwesenheitsstatus.",
                 Row: null,
                 Counts: null);
@@ -260,7 +260,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath))
                 {
                     return new AttendanceUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Die GTP-Datenbank ist nicht erreichbar.",
                         Row: null,
                         Counts: null);
@@ -271,7 +271,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (!await AttendanceTableExistsAsync(context, cancellationToken))
                 {
                     return new AttendanceUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Die Anwesenheitstabelle existiert noch nicht. Bitte starten Sie einmal den aktualisierten Ganztagsplaner am PC, damit das Schema erweitert wird.",
                         Row: null,
                         Counts: null);
@@ -284,7 +284,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (student is null)
                 {
                     return new AttendanceUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Das Kind wurde nicht gefunden. Bitte laden Sie die Seite neu.",
                         Row: null,
                         Counts: null);
@@ -315,7 +315,7 @@ public sealed class AttendanceService : IAttendanceService
                         EventTime: null,
                         Reason: null,
                         RecordedBy: null,
-                        RecordedAt: null);
+                        RecordedAtLabel: null);
 
                     var resetCounts = await CountTodayAsync(context, cancellationToken);
                     return new AttendanceUpdateResult(true, resetMessage, resetRow, resetCounts);
@@ -329,7 +329,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (row is null)
                 {
                     return new AttendanceUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Das Kind wurde nicht gefunden. Bitte laden Sie die Seite neu.",
                         Row: null,
                         Counts: null);
@@ -359,7 +359,7 @@ public sealed class AttendanceService : IAttendanceService
         if (string.IsNullOrWhiteSpace(recordedBy))
         {
             return new AttendanceBulkUpdateResult(
-                DatabaseAvailable: false,
+                Success: false,
                 Message: "Bitte geben Sie Ihren Namen an, bevor Sie einen Status setzen.",
                 Rows: Array.Empty<AttendanceRowUpdate>(),
                 Counts: null);
@@ -368,16 +368,16 @@ public sealed class AttendanceService : IAttendanceService
         var statusKey = (request.Status ?? "").Trim().ToLowerInvariant();
         var parsedStatus = statusKey switch
         {
-            StatusPresent => (AttendanceStatus?)AttendanceStatus.Present,
-            StatusAbsent => AttendanceStatus.Absent,
-            StatusPickedUp => AttendanceStatus.PickedUp,
+            StatusPresent => (AttendanceStatus?)AttendanceStatus.PRESENT,
+            StatusAbsent => AttendanceStatus.ABSENT,
+            StatusPickedUp => AttendanceStatus.PICKED_UP,
             _ => null
         };
 
         if (!parsedStatus.HasValue)
         {
             return new AttendanceBulkUpdateResult(
-                DatabaseAvailable: false,
+                Success: false,
                 Message: "Unbekannter Anwesenheitsstatus.",
                 Rows: Array.Empty<AttendanceRowUpdate>(),
                 Counts: null);
@@ -386,7 +386,7 @@ public sealed class AttendanceService : IAttendanceService
         if (request.StudentIds is null || request.StudentIds.Count == 0)
         {
             return new AttendanceBulkUpdateResult(
-                DatabaseAvailable: false,
+                Success: false,
                 Message: "Es wurden keine Kinder ausgewählt.",
                 Rows: Array.Empty<AttendanceRowUpdate>(),
                 Counts: null);
@@ -402,7 +402,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath))
                 {
                     return new AttendanceBulkUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Die GTP-Datenbank ist nicht erreichbar.",
                         Rows: Array.Empty<AttendanceRowUpdate>(),
                         Counts: null);
@@ -413,7 +413,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (!await AttendanceTableExistsAsync(context, cancellationToken))
                 {
                     return new AttendanceBulkUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Die Anwesenheitstabelle existiert noch nicht. Bitte starten Sie einmal den aktualisierten Ganztagsplaner am PC, damit das Schema erweitert wird.",
                         Rows: Array.Empty<AttendanceRowUpdate>(),
                         Counts: null);
@@ -443,7 +443,7 @@ public sealed class AttendanceService : IAttendanceService
                 if (rows.Count == 0)
                 {
                     return new AttendanceBulkUpdateResult(
-                        DatabaseAvailable: false,
+                        Success: false,
                         Message: "Keines der ausgewählten Kinder konnte gefunden werden. Bitte laden Sie die Seite neu.",
                         Rows: Array.Empty<AttendanceRowUpdate>(),
                         Counts: null);
@@ -601,7 +601,7 @@ public sealed class AttendanceService : IAttendanceService
             .FirstOrDefaultAsync(e => e.StudentId == studentId && e.Date == today, cancellationToken);
 
         var resolvedTime = NormalizeTime(eventTime);
-        if (autoFillTime && parsedStatus == AttendanceStatus.PickedUp && string.IsNullOrWhiteSpace(resolvedTime))
+        if (autoFillTime && parsedStatus == AttendanceStatus.PICKED_UP && string.IsNullOrWhiteSpace(resolvedTime))
         {
             resolvedTime = DateTime.Now.ToString("HH:mm");
         }
@@ -629,7 +629,7 @@ public sealed class AttendanceService : IAttendanceService
             EventTime: string.IsNullOrWhiteSpace(existing.EventTime) ? null : existing.EventTime,
             Reason: string.IsNullOrWhiteSpace(existing.Reason) ? null : existing.Reason,
             RecordedBy: existing.RecordedBy,
-            RecordedAt: existing.RecordedAt.ToString("HH:mm"));
+            RecordedAtLabel: existing.RecordedAt.ToString("HH:mm"));
 
         return (row, studentName);
     }
@@ -824,11 +824,11 @@ public sealed class AttendanceService : IAttendanceService
 
     private static Day? GetGtpDay(DateTime date) => date.DayOfWeek switch
     {
-        DayOfWeek.Monday => (Day?)Day.Monday,
-        DayOfWeek.Tuesday => Day.Tuesday,
-        DayOfWeek.Wednesday => Day.Wednesday,
-        DayOfWeek.Thursday => Day.Thursday,
-        DayOfWeek.Friday => Day.Friday,
+        DayOfWeek.Monday => (Day?)Day.MONDAY,
+        DayOfWeek.Tuesday => Day.TUESDAY,
+        DayOfWeek.Wednesday => Day.WEDNESDAY,
+        DayOfWeek.Thursday => Day.THURSDAY,
+        DayOfWeek.Friday => Day.FRIDAY,
         _ => null
     };
 
@@ -842,9 +842,9 @@ public sealed class AttendanceService : IAttendanceService
             .Select(g => new { Status = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
 
-        var present = groups.FirstOrDefault(x => x.Status == AttendanceStatus.Present)?.Count ?? 0;
-        var absent = groups.FirstOrDefault(x => x.Status == AttendanceStatus.Absent)?.Count ?? 0;
-        var pickedUp = groups.FirstOrDefault(x => x.Status == AttendanceStatus.PickedUp)?.Count ?? 0;
+        var present = groups.FirstOrDefault(x => x.Status == AttendanceStatus.PRESENT)?.Count ?? 0;
+        var absent = groups.FirstOrDefault(x => x.Status == AttendanceStatus.ABSENT)?.Count ?? 0;
+        var pickedUp = groups.FirstOrDefault(x => x.Status == AttendanceStatus.PICKED_UP)?.Count ?? 0;
         // Children of absent school classes do not count as unrecorded.
         var leadCount = await context.Students.IgnoreAutoIncludes()
             .AsNoTracking()
@@ -1357,7 +1357,7 @@ public sealed class AttendanceService : IAttendanceService
     {
         return new AttendanceOverviewViewModel(
             SchoolName: GetSchoolName(),
-            RefreshedAt: DateTime.Now,
+            DataTimestamp: DateTime.Now,
             DatabaseAvailable: databaseAvailable,
             TableAvailable: tableAvailable,
             PresentCount: 0,
@@ -1365,14 +1365,14 @@ public sealed class AttendanceService : IAttendanceService
             PickedUpCount: 0,
             UnrecordedCount: 0,
             SchoolClasses: Array.Empty<string>(),
-            Offerings: Array.Empty<AttendanceOfferingOption>(),
-            AdHocOfferings: Array.Empty<AttendanceOfferingOption>(),
-            SelectedSchoolClass: null,
-            SelectedStatus: null,
-            SelectedOffering: null,
-            SelectedAdHocOffering: null,
-            AdHocTotalCount: 0,
-            Rows: Array.Empty<AttendanceRowViewModel>());
+            TodaysOfferings: Array.Empty<AttendanceOfferingOption>(),
+            TodaysAdHocOfferings: Array.Empty<AttendanceOfferingOption>(),
+            ActiveClass: null,
+            ActiveStatus: null,
+            ActiveOffering: null,
+            ActiveAdHocOffering: null,
+            UnselectedAdHocCount: 0,
+            Children: Array.Empty<AttendanceRowViewModel>());
     }
 
     private string GetSchoolName()
@@ -1393,9 +1393,9 @@ public sealed class AttendanceService : IAttendanceService
 
     private static string StatusKey(AttendanceStatus? status) => status switch
     {
-        AttendanceStatus.Present => StatusPresent,
-        AttendanceStatus.Absent => StatusAbsent,
-        AttendanceStatus.PickedUp => StatusPickedUp,
+        AttendanceStatus.PRESENT => StatusPresent,
+        AttendanceStatus.ABSENT => StatusAbsent,
+        AttendanceStatus.PICKED_UP => StatusPickedUp,
         _ => StatusUnrecorded
     };
 

@@ -299,13 +299,13 @@ public sealed class AttendanceStatisticsService : IAttendanceStatisticsService
 				DateTime.Now,
 				true,
 				true,
-				From: from,
-				To: to,
+				FromDate: from,
+				ToDate: to,
 				TotalEntries: total,
-				SchoolDays: rows.Select(r => r.Date).Distinct().Count(),
-				RatePercent: Rate(present, total),
-				ByClass: classRows,
-				ByOffering: offeringRows);
+				RecordedDays: rows.Select(r => r.Date).Distinct().Count(),
+				OverallPresentRate: Rate(present, total),
+				ClassRows: classRows,
+				OfferingRows: offeringRows);
 	}
 
 	private static IReadOnlyList<AttendanceStatisticsGroupRow> BuildGroupRows(
@@ -320,12 +320,12 @@ public sealed class AttendanceStatisticsService : IAttendanceStatisticsService
 					int absent = list.Count(r => r.Status == 1);
 					return new AttendanceStatisticsGroupRow(
 							g.Key,
-							Days: list.Select(r => r.Date).Distinct().Count(),
-							Total: list.Count,
-							Present: present,
-							Allowed: allowed,
-							Absent: absent,
-							RatePercent: Rate(present + allowed, list.Count));
+							RecordedDays: list.Select(r => r.Date).Distinct().Count(),
+							EntryCount: list.Count,
+							PresentCount: present,
+							PickedUpCount: allowed,
+							AbsentCount: absent,
+							PresentRate: Rate(present + allowed, list.Count));
 				})
 				.OrderBy(r => r.GroupName)
 				.ToList();
@@ -348,13 +348,13 @@ public sealed class AttendanceStatisticsService : IAttendanceStatisticsService
 				DateTime.Now,
 				databaseAvailable,
 				archiveAvailable,
-				From: from,
-				To: to,
+				FromDate: from,
+				ToDate: to,
 				TotalEntries: 0,
-				SchoolDays: 0,
-				RatePercent: 0,
-				ByClass: Array.Empty<AttendanceStatisticsGroupRow>(),
-				ByOffering: Array.Empty<AttendanceStatisticsGroupRow>());
+				RecordedDays: 0,
+				OverallPresentRate: 0,
+				ClassRows: Array.Empty<AttendanceStatisticsGroupRow>(),
+				OfferingRows: Array.Empty<AttendanceStatisticsGroupRow>());
 	}
 
 	private string GetSchoolName()

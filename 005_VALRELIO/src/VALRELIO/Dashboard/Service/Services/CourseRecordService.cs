@@ -40,8 +40,8 @@ namespace VALRELIO.Dashboard.Service.Services
             return new CourseRecordOverviewViewModel(
                 GetSchoolName(),
                 DateTime.Now,
-                DatabaseConnected: false,
-                DatabaseUnavailable: true,
+                FeatureEnabled: false,
+                DatabaseAvailable: true,
                 Array.Empty<CourseRecordOfferingOption>(),
                 SelectedOfferingId: null,
                 SelectedOfferingLabel: null,
@@ -104,8 +104,8 @@ namespace VALRELIO.Dashboard.Service.Services
                             return new CourseRecordOverviewViewModel(
                                 GetSchoolName(),
                                 DateTime.Now,
-                                DatabaseConnected: true,
-                                DatabaseUnavailable: true,
+                                FeatureEnabled: true,
+                                DatabaseAvailable: true,
                                 offeringOptions,
                                 SelectedOfferingId: null,
                                 SelectedOfferingLabel: null,
@@ -153,8 +153,8 @@ namespace VALRELIO.Dashboard.Service.Services
                         return new CourseRecordOverviewViewModel(
                             GetSchoolName(),
                             DateTime.Now,
-                            DatabaseConnected: true,
-                            DatabaseUnavailable: true,
+                            FeatureEnabled: true,
+                            DatabaseAvailable: true,
                             offeringOptions,
                             selected.Id,
                             OfferingLabel(selected),
@@ -663,11 +663,11 @@ namespace VALRELIO.Dashboard.Service.Services
         {
             return day switch
             {
-                VALRELIO.Types.Day.Monday => "Montag",
-                VALRELIO.Types.Day.Tuesday => "Dienstag",
-                VALRELIO.Types.Day.Wednesday => "Mittwoch",
-                VALRELIO.Types.Day.Thursday => "Donnerstag",
-                VALRELIO.Types.Day.Friday => "Freitag",
+                VALRELIO.Types.Day.MONDAY => "Montag",
+                VALRELIO.Types.Day.TUESDAY => "Dienstag",
+                VALRELIO.Types.Day.WEDNESDAY => "Mittwoch",
+                VALRELIO.Types.Day.THURSDAY => "Donnerstag",
+                VALRELIO.Types.Day.FRIDAY => "Freitag",
                 _ => "",
             };
         }
@@ -685,8 +685,8 @@ namespace VALRELIO.Dashboard.Service.Services
             return new CourseRecordOverviewViewModel(
                 GetSchoolName(),
                 DateTime.Now,
-                DatabaseConnected: true,
-                DatabaseUnavailable: databaseAvailable,
+                FeatureEnabled: true,
+                DatabaseAvailable: databaseAvailable,
                 Array.Empty<CourseRecordOfferingOption>(),
                 SelectedOfferingId: null,
                 SelectedOfferingLabel: null,

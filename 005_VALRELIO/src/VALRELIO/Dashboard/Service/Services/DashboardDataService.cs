@@ -290,14 +290,14 @@ public sealed class DashboardDataService : IDashboardDataService
 
                 /// Materialize local display models before leaving the snapshot identity.
                 var offeringItems = offerings
-                    .Where(o => o.OfferingType != OfferingType.MidDayMeal)
+                    .Where(o => o.OfferingType != OfferingType.LUNCH)
                     .Select(o => MapOffering(
                         o,
                         participations.Where(p => p.OfferingId == o.Id)))
                     .ToList();
 
                 var lunchItems = participations
-                    .Where(p => p.Offering?.OfferingType == OfferingType.MidDayMeal && p.Student != null)
+                    .Where(p => p.Offering?.OfferingType == OfferingType.LUNCH && p.Student != null)
                     .GroupBy(p => p.StudentId)
                     .Select(group => group.First())
                     .OrderBy(p => p.Offering?.Day)
@@ -438,8 +438,8 @@ public sealed class DashboardDataService : IDashboardDataService
         IReadOnlyList<Offering> offerings,
         IReadOnlyList<Participation> participations)
     {
-        var hasLunchOfferings = offerings.Any(o => o.OfferingType == OfferingType.MidDayMeal);
-        var hasRegularOfferings = offerings.Any(o => o.OfferingType != OfferingType.MidDayMeal);
+        var hasLunchOfferings = offerings.Any(o => o.OfferingType == OfferingType.LUNCH);
+        var hasRegularOfferings = offerings.Any(o => o.OfferingType != OfferingType.LUNCH);
 
         foreach (var student in students.Where(s => s.SchoolClass?.Absent != true))
         {
@@ -450,7 +450,7 @@ public sealed class DashboardDataService : IDashboardDataService
 
             /// Students without a participation in an offering category of today are reported as missing,
             /// together with a link to the online daily choice.
-            if (hasLunchOfferings && studentParticipations.All(p => p.Offering?.OfferingType != OfferingType.MidDayMeal))
+            if (hasLunchOfferings && studentParticipations.All(p => p.Offering?.OfferingType != OfferingType.LUNCH))
             {
                 yield return new MissingSelectionViewModel(
                     StudentName(student),
@@ -463,7 +463,7 @@ public sealed class DashboardDataService : IDashboardDataService
                     student.Id);
             }
 
-            if (hasRegularOfferings && studentParticipations.All(p => p.Offering == null || p.Offering.OfferingType == OfferingType.MidDayMeal))
+            if (hasRegularOfferings && studentParticipations.All(p => p.Offering == null || p.Offering.OfferingType == OfferingType.LUNCH))
             {
                 yield return new MissingSelectionViewModel(
                     StudentName(student),
@@ -577,12 +577,12 @@ public sealed class DashboardDataService : IDashboardDataService
 
     private static bool IsDailySelectionOfferingType(OfferingType offeringType)
     {
-        return offeringType is OfferingType.homework or OfferingType.childComputing;
+        return offeringType is OfferingType.LEARN_TIME or OfferingType.AG;
     }
 
     private static bool IsDailySelectionOfferingType(int offeringType)
     {
-        return offeringType is (int)OfferingType.homework or (int)OfferingType.childComputing;
+        return offeringType is (int)OfferingType.LEARN_TIME or (int)OfferingType.AG;
     }
 
     private static OfferingListItemViewModel MapOffering(Offering offering, IEnumerable<Participation> participations)
@@ -699,10 +699,10 @@ public sealed class DashboardDataService : IDashboardDataService
     {
         return offering.OfferingType switch
         {
-            OfferingType.Attendance => "12:15 - 13:00",
-            OfferingType.MidDayMeal => "13:00 - 13:45",
-            OfferingType.homework => "13:45 - 14:30",
-            OfferingType.childComputing => "14:30 - 15:30",
+            OfferingType.GROUP_UNTIL_13 => "12:15 - 13:00",
+            OfferingType.LUNCH => "13:00 - 13:45",
+            OfferingType.LEARN_TIME => "13:45 - 14:30",
+            OfferingType.AG => "14:30 - 15:30",
             _ => "-"
         };
     }
@@ -744,11 +744,11 @@ public sealed class DashboardDataService : IDashboardDataService
     {
         return date.DayOfWeek switch
         {
-            DayOfWeek.Monday => Day.Monday,
-            DayOfWeek.Tuesday => Day.Tuesday,
-            DayOfWeek.Wednesday => Day.Wednesday,
-            DayOfWeek.Thursday => Day.Thursday,
-            DayOfWeek.Friday => Day.Friday,
+            DayOfWeek.Monday => Day.MONDAY,
+            DayOfWeek.Tuesday => Day.TUESDAY,
+            DayOfWeek.Wednesday => Day.WEDNESDAY,
+            DayOfWeek.Thursday => Day.THURSDAY,
+            DayOfWeek.Friday => Day.FRIDAY,
             _ => null
         };
     }
@@ -757,10 +757,10 @@ public sealed class DashboardDataService : IDashboardDataService
     {
         return offeringType switch
         {
-            OfferingType.Attendance => "Betreuung",
-            OfferingType.MidDayMeal => "Mittagessen",
-            OfferingType.homework => "Lernzeit",
-            OfferingType.childComputing => "AG-Angebot",
+            OfferingType.GROUP_UNTIL_13 => "Betreuung",
+            OfferingType.LUNCH => "Mittagessen",
+            OfferingType.LEARN_TIME => "Lernzeit",
+            OfferingType.AG => "AG-Angebot",
             _ => offeringType.ToString()
         };
     }
@@ -813,7 +813,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "BEW",
                 "Bewegung auf dem Schulhof",
                 "Tagesangebot",
-                DayName((int)(today ?? Day.Wednesday)),
+                DayName((int)(today ?? Day.WEDNESDAY)),
                 "14:00 - 14:45",
                 "Schulhof",
                 "Frau Neumann",
@@ -829,7 +829,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "KRE",
                 "Kreativwerkstatt",
                 "Tagesangebot",
-                DayName((int)(today ?? Day.Wednesday)),
+                DayName((int)(today ?? Day.WEDNESDAY)),
                 "14:00 - 15:00",
                 "Kunstraum",
                 "Herr Brandt",
@@ -844,7 +844,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "LES",
                 "Ruheinsel und Lesen",
                 "Tagesangebot",
-                DayName((int)(today ?? Day.Wednesday)),
+                DayName((int)(today ?? Day.WEDNESDAY)),
                 "14:15 - 15:00",
                 "Bücherei",
                 "Frau Vogt",
@@ -859,7 +859,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "MED",
                 "Computerzeit",
                 "Tagesangebot",
-                DayName((int)(today ?? Day.Wednesday)),
+                DayName((int)(today ?? Day.WEDNESDAY)),
                 "15:00 - 15:45",
                 "Medienraum",
                 "Herr Peters",
@@ -903,7 +903,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "FUS",
                 "Fußball",
                 "AG",
-                DayName((int)(today ?? Day.Monday)),
+                DayName((int)(today ?? Day.MONDAY)),
                 "14:30 - 15:30",
                 "Sporthalle",
                 "Herr Schneider",
@@ -919,7 +919,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "LER2",
                 "Lernzeit 2",
                 "Lernzeit",
-                DayName((int)(today ?? Day.Tuesday)),
+                DayName((int)(today ?? Day.TUESDAY)),
                 "13:45 - 14:30",
                 "R 2.04",
                 "Frau Meier",
@@ -935,7 +935,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "CHOR",
                 "Schulchor",
                 "AG",
-                DayName((int)(today ?? Day.Wednesday)),
+                DayName((int)(today ?? Day.WEDNESDAY)),
                 "14:30 - 15:30",
                 "Musikraum",
                 "Frau Sommer",
@@ -953,7 +953,7 @@ public sealed class DashboardDataService : IDashboardDataService
                 "BET",
                 "Betreuung bis 14 Uhr",
                 "Betreuung",
-                DayName((int)(today ?? Day.Friday)),
+                DayName((int)(today ?? Day.FRIDAY)),
                 "13:00 - 14:00",
                 "Mensa / Hof",
                 "Team Ganztag",

@@ -1,13 +1,9 @@
 using System.Text;
-using GTP.Data;
 using VALRELIO.Dashboard.Service.Models;
 using VALRELIO.Entities;
 using VALRELIO.Helpers;
 using VALRELIO.Types;
-using GTPCommon.VersionCheck;
-using GTPCommon.VersionCheck.Models;
 using GarlaDor.Repositories.Context;
-using GarlaDor.Repositories.Interfaces;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -1076,9 +1072,9 @@ public sealed class OperationsService : IOperationsService
 
     private OperationsKpiViewModel BuildKpis(Snapshot snapshot)
     {
-        var present = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.Anwesend);
-        var absent = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.Abwesend);
-        var fetched = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.Abgeholt);
+        var present = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.PRESENT);
+        var absent = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.ABSENT);
+        var fetched = snapshot.Attendance.Values.Count(e => e.Status == AttendanceStatus.PICKED_UP);
         var pending = Math.Max(0, snapshot.Students.Count - snapshot.Attendance.Count);
         var withoutMail = snapshot.Students.Count(s => !ParentEmailHelper.HasAnyValid(s.Email));
         var coursesStale = snapshot.Groups.Count(g =>
@@ -1284,9 +1280,9 @@ public sealed class OperationsService : IOperationsService
     {
         return entry?.Status switch
         {
-            AttendanceStatus.Anwesend => ("anwesend", "Anwesend"),
-            AttendanceStatus.Abwesend => ("abwesend", "Abwesend"),
-            AttendanceStatus.Abgeholt => ("abgeholt", "Abgeholt"),
+            AttendanceStatus.PRESENT => ("anwesend", "Anwesend"),
+            AttendanceStatus.ABSENT => ("abwesend", "Abwesend"),
+            AttendanceStatus.PICKED_UP => ("abgeholt", "Abgeholt"),
             _ => ("offen", "Nicht erfasst")
         };
     }
@@ -1472,19 +1468,19 @@ public sealed class OperationsService : IOperationsService
 
     private static string OfferingTypeLabel(OfferingType type) => type switch
     {
-        OfferingType.Betreuung => "Betreuung",
-        OfferingType.MittagessenFree => "Mittagessen",
-        OfferingType.Lernzeit => "Lernzeit",
-        OfferingType.Ag => "AG",
+        OfferingType.GROUP_UNTIL_13 => "Betreuung",
+        OfferingType.LUNCH => "Mittagessen",
+        OfferingType.LEARN_TIME => "Lernzeit",
+        OfferingType.AG => "AG",
         _ => type.ToString()
     };
 
     private static string OfferingTime(OfferingType type) => type switch
     {
-        OfferingType.Betreuung => "12:15 – 13:00",
-        OfferingType.MittagessenFree => "13:00 – 13:45",
-        OfferingType.Lernzeit => "13:45 – 14:30",
-        OfferingType.Ag => "14:30 – 15:30",
+        OfferingType.GROUP_UNTIL_13 => "12:15 – 13:00",
+        OfferingType.LUNCH => "13:00 – 13:45",
+        OfferingType.LEARN_TIME => "13:45 – 14:30",
+        OfferingType.AG => "14:30 – 15:30",
         _ => ""
     };
 
@@ -1500,11 +1496,11 @@ public sealed class OperationsService : IOperationsService
 
     private static string DayLabel(Day day) => day switch
     {
-        Day.Montag => "Montag",
-        Day.Dienstag => "Dienstag",
-        Day.Mittwoch => "Mittwoch",
-        Day.Donnerstag => "Donnerstag",
-        Day.Freitag => "Freitag",
+        Day.MONDAY => "Montag",
+        Day.TUESDAY => "Dienstag",
+        Day.WEDNESDAY => "Mittwoch",
+        Day.THURSDAY => "Donnerstag",
+        Day.FRIDAY => "Freitag",
         _ => ""
     };
 
@@ -1518,11 +1514,11 @@ public sealed class OperationsService : IOperationsService
 
     private static Day? GetGtpDay(DateTime date) => date.DayOfWeek switch
     {
-        DayOfWeek.Monday => Day.Montag,
-        DayOfWeek.Tuesday => Day.Dienstag,
-        DayOfWeek.Wednesday => Day.Mittwoch,
-        DayOfWeek.Thursday => Day.Donnerstag,
-        DayOfWeek.Friday => Day.Freitag,
+        DayOfWeek.Monday => Day.MONDAY,
+        DayOfWeek.Tuesday => Day.TUESDAY,
+        DayOfWeek.Wednesday => Day.WEDNESDAY,
+        DayOfWeek.Thursday => Day.THURSDAY,
+        DayOfWeek.Friday => Day.FRIDAY,
         _ => null
     };
 

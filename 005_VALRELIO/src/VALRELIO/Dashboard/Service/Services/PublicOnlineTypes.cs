@@ -26,3 +26,21 @@ public sealed record DailySelectionDto(
     string StudentCode,
     int OfferingExternalId,
     DateTime SelectedAt);
+
+public sealed record ParentSelectionDto(
+    string StudentCode,
+    IReadOnlyList<int> SelectedOfferingIds,
+    DateTime UpdatedAt);
+
+public sealed record DailySelectionHistoryRowDto(
+    DateTime Date,
+    int OfferingExternalId,
+    string Acronym,
+    string Name,
+    int DayOfWeek,
+    int SelectionCount,
+    int? MaxParticipants,
+    bool NotHeld,
+    string? NotHeldReason);
+
+public sealed record HistoryDeleteResultDto(int Deleted);

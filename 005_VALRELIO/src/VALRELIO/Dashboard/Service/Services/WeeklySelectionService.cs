@@ -11,11 +11,11 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
 {
     private static readonly VALRELIO.Types.Day[] WeekDays =
     [
-        VALRELIO.Types.Day.Monday,
-        VALRELIO.Types.Day.Tuesday,
-        VALRELIO.Types.Day.Wednesday,
-        VALRELIO.Types.Day.Thursday,
-        VALRELIO.Types.Day.Friday
+        VALRELIO.Types.Day.MONDAY,
+        VALRELIO.Types.Day.TUESDAY,
+        VALRELIO.Types.Day.WEDNESDAY,
+        VALRELIO.Types.Day.THURSDAY,
+        VALRELIO.Types.Day.FRIDAY
     ];
 
     private readonly IOptionsMonitor<DashboardOptions> _options;
@@ -71,19 +71,19 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
 
         return new WeeklySelectionOverviewViewModel(
             SchoolName: GetSchoolName(),
-            RefreshedAt: DateTime.Now,
-            TotalStudents: data.Students.Count,
+            DataTimestamp: DateTime.Now,
+            ChildrenTotal: data.Students.Count,
             SubmittedCount: data.SelectionByCode.Count,
             OpenCount: Math.Max(data.Students.Count - data.SelectionByCode.Count, 0),
-            LastUpdateAt: lastUpdate,
-            AvailableClasses: data.Students
+            LastSubmittedAt: lastUpdate,
+            SchoolClasses: data.Students
                 .Select(x => x.SchoolClass?.Name ?? "-")
                 .Distinct()
                 .OrderBy(x => x)
                 .ToList(),
-            SelectedClass: schoolClass,
-            SelectedStatus: status,
-            Rows: rows);
+            ActiveClass: schoolClass,
+            ActiveStatus: status,
+            Children: rows);
     }
 
     public async Task<WeeklySelectionChildDetailViewModel?> GetChildAsync(
@@ -102,8 +102,8 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
 
         var days = WeekDays
             .Select(day => new WeeklySelectionDayViewModel(
-                DayShortName: DayShortName(day),
-                DayName: DayName(day),
+                ShortDayName: DayShortName(day),
+                FullDayName: DayName(day),
                 Offerings: selectedIds
                     .Select(id => data.OfferingsById.TryGetValue(id, out var offering)
                         ? MapOffering(offering)
@@ -124,7 +124,7 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
                 : student.OnlineRegistrationCode,
             HasCode: !string.IsNullOrWhiteSpace(student.OnlineRegistrationCode),
             HasSubmitted: selection is not null,
-            LastUpdateAt: selection?.UpdatedAt,
+            SubmittedAt: selection?.UpdatedAt,
             Days: days);
     }
 
@@ -245,7 +245,7 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
                 : student.OnlineRegistrationCode,
             HasCode: !string.IsNullOrWhiteSpace(student.OnlineRegistrationCode),
             HasSubmitted: selection is not null,
-            LastUpdateAt: selection?.UpdatedAt,
+            SubmittedAt: selection?.UpdatedAt,
             Days: days);
     }
 
@@ -255,8 +255,8 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
             OfferingId: offering.Id,
             Acronym: offering.Acronym,
             Name: offering.Name,
-            TypeLabel: OfferingTypeLabel(offering.OfferingType),
-            TimeRange: OfferingTimeRange(offering),
+            Type: OfferingTypeLabel(offering.OfferingType),
+            Time: OfferingTimeRange(offering),
             Room: offering.Room ?? "-",
             Teacher: TeacherName(offering.Teacher),
             IsUnknown: false);
@@ -268,8 +268,8 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
             OfferingId: offeringId,
             Acronym: "?",
             Name: $"Nicht mehr vorhandenes Angebot ({offeringId})",
-            TypeLabel: "Unbekannt",
-            TimeRange: "-",
+            Type: "Unbekannt",
+            Time: "-",
             Room: "-",
             Teacher: "-",
             IsUnknown: true);
@@ -302,21 +302,21 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
 
     private static string DayName(VALRELIO.Types.Day day) => day switch
     {
-        VALRELIO.Types.Day.Monday => "Montag",
-        VALRELIO.Types.Day.Tuesday => "Dienstag",
-        VALRELIO.Types.Day.Wednesday => "Mittwoch",
-        VALRELIO.Types.Day.Thursday => "Donnerstag",
-        VALRELIO.Types.Day.Friday => "Freitag",
+        VALRELIO.Types.Day.MONDAY => "Montag",
+        VALRELIO.Types.Day.TUESDAY => "Dienstag",
+        VALRELIO.Types.Day.WEDNESDAY => "Mittwoch",
+        VALRELIO.Types.Day.THURSDAY => "Donnerstag",
+        VALRELIO.Types.Day.FRIDAY => "Freitag",
         _ => "-"
     };
 
     private static string DayShortName(VALRELIO.Types.Day day) => day switch
     {
-        VALRELIO.Types.Day.Monday => "Mo",
-        VALRELIO.Types.Day.Tuesday => "Di",
-        VALRELIO.Types.Day.Wednesday => "Mi",
-        VALRELIO.Types.Day.Thursday => "Do",
-        VALRELIO.Types.Day.Friday => "Fr",
+        VALRELIO.Types.Day.MONDAY => "Mo",
+        VALRELIO.Types.Day.TUESDAY => "Di",
+        VALRELIO.Types.Day.WEDNESDAY => "Mi",
+        VALRELIO.Types.Day.THURSDAY => "Do",
+        VALRELIO.Types.Day.FRIDAY => "Fr",
         _ => "-"
     };
 
@@ -324,10 +324,10 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
     {
         return offering.OfferingType switch
         {
-            VALRELIO.Types.OfferingType.Supervision => "12:15 - 13:00",
-            VALRELIO.Types.OfferingType.Meal => "13:00 - 13:45",
-            VALRELIO.Types.OfferingType.Workshop => "13:45 - 14:30",
-            VALRELIO.Types.OfferingType.LessonEvaluation => "14:30 - 15:30",
+            VALRELIO.Types.OfferingType.GROUP_UNTIL_13 => "12:15 - 13:00",
+            VALRELIO.Types.OfferingType.LUNCH => "13:00 - 13:45",
+            VALRELIO.Types.OfferingType.LEARN_TIME => "13:45 - 14:30",
+            VALRELIO.Types.OfferingType.AG => "14:30 - 15:30",
             _ => "-"
         };
     }
@@ -336,10 +336,10 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
     {
         return offeringType switch
         {
-            VALRELIO.Types.OfferingType.Supervision => "Betreuung",
-            VALRELIO.Types.OfferingType.Meal => "Mittagessen",
-            VALRELIO.Types.OfferingType.Workshop => "Lernzeit",
-            VALRELIO.Types.OfferingType.LessonEvaluation => "AG-Angebot",
+            VALRELIO.Types.OfferingType.GROUP_UNTIL_13 => "Betreuung",
+            VALRELIO.Types.OfferingType.LUNCH => "Mittagessen",
+            VALRELIO.Types.OfferingType.LEARN_TIME => "Lernzeit",
+            VALRELIO.Types.OfferingType.AG => "AG-Angebot",
             _ => offeringType.ToString()
         };
     }

@@ -1,0 +1,1 @@
+// Dashboard script: the hooks the views carry.
