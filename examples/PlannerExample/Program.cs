@@ -18,6 +18,7 @@ if (args.Length == 0)
 var databasePath = Path.GetFullPath(args[0]);
 var smtpHost = args.Length > 1 ? args[1] : "localhost";
 var smtpPort = args.Length > 2 ? int.Parse(args[2]) : 2525;
+Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
 
 var services = new ServiceCollection();
 services.AddLogging();
