@@ -152,7 +152,7 @@ public sealed class DataServiceTests : IAsyncLifetime, IDisposable
 
         Assert.Equal(2, _db.Scalar("SELECT COUNT(*) FROM Teachers"));
         Assert.Equal(1, _db.Scalar("SELECT COUNT(*) FROM Students WHERE FirstName = 'Mila' AND AddInfo = 'Brille'"));
-        var tables = await Data.GetDatabaseTablesAsync();
+        var tables = await FreshData().GetDatabaseTablesAsync();
         Assert.Contains("Students", tables!);
         Assert.Contains("DashboardUsers", tables!);
     }
