@@ -31,8 +31,7 @@ public static class DashboardDatabaseAccess
         return Environment.ExpandEnvironmentVariables(path.Trim('"'));
     }
 
-    public static bool IsUncPath(string? path)
-        => !string.IsNullOrEmpty(path) && (path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal));
+    public static bool IsUncPath(string? path) => DatabaseAccessEnsurer.IsUncPath(path);
 
     public static string BuildConnectionString(string databasePath)
         => new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString();

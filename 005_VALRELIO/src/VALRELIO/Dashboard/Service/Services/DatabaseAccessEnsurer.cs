@@ -149,7 +149,7 @@ internal static class DatabaseAccessEnsurer
     /// Erkennt UNC-Pfade (\\server\share\...) inklusive der Extended-Form \\?\UNC\...
     /// und führenden Whitespace. Lokale Pfade (C:\..., D:\...) gelten nicht als UNC.
     /// </summary>
-    private static bool IsUncPath(string? path)
+    internal static bool IsUncPath(string? path)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
