@@ -103,8 +103,10 @@ public sealed class DataServiceTests : IAsyncLifetime, IDisposable
         Assert.Equal(2, (await Data.GetParticipationsByOfferingIdAsync(offering.Id)).Count());
         Assert.Equal("FB", (await Data.GetParticipationsByStudentIdAsync(student.Id)).Single().Offering.Acronym);
 
+        _db.Execute($"INSERT INTO EmailLogs (SentAt, RecipientEmail, Subject, EmailType, Success, StudentId, TestMode) VALUES ('2026-03-02 08:00:00', 'a@x.de', 's', 'Ausfall', 1, {other.Id}, 0)");
         await Data.DeleteStudentWithParticipationsByIdAsync(other.Id);
         Assert.Equal(1, _db.Scalar("SELECT COUNT(*) FROM Participations"));
+        Assert.Equal(1, _db.Scalar("SELECT COUNT(*) FROM EmailLogs WHERE StudentId IS NULL"));
         await Data.DeleteOfferingWithParticipationsByIdAsync(offering.Id);
         Assert.Equal(0, _db.Scalar("SELECT COUNT(*) FROM Participations"));
         Assert.Equal(0, _db.Scalar("SELECT COUNT(*) FROM Offerings"));

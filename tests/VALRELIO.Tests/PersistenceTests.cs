@@ -231,6 +231,10 @@ public class PersistenceTests
         Assert.Equal(new byte[] { 7, 8 }, await documents.GetContentAsync(document.Id));
         await documents.SetIsInternalAsync(document.Id, true);
         Assert.True((await documents.GetInfosByStudentIdAsync(student.Id)).Single().IsInternal);
+        await documents.SetOnlinePublicationAsync(document.Id, "online-1", DateTime.Now);
+        await documents.UpdateMetadataAsync(document.Id, "Attest neu", 0, null, null, null, null, "t", false);
+        await documents.SetOnlinePublicationAsync(document.Id, null, null);
+        Assert.Equal(1, db.Scalar($"SELECT COUNT(*) FROM Documents WHERE Id = {document.Id} AND Title = 'Attest neu' AND StudentId IS NULL AND Note IS NULL AND OnlineDocumentId IS NULL AND OnlinePublishedAt IS NULL"));
 
         var teacherDocuments = sp.GetRequiredService<TeacherDocumentRepository>();
         var teacherDocument = await teacherDocuments.AddAsync(new TeacherDocument { TeacherId = teacher.Id, Title = "Vertrag", FileName = "v.pdf", ContentType = "application/pdf", Content = new byte[] { 3 }, FileSize = 1, UploadedAt = DateTime.Now });

@@ -50,6 +50,7 @@ public class ApplicationDbContext : DbContext
         modelBuilder.Entity<AttendanceEntry>().HasIndex(a => new { a.StudentId, a.Date }).IsUnique();
         modelBuilder.Entity<DayReassignment>().HasIndex(r => new { r.StudentId, r.Date, r.FromOfferingId }).IsUnique();
         modelBuilder.Entity<CourseRecord>().HasIndex(r => new { r.OfferingId, r.Date });
+        modelBuilder.Entity<EmailLog>().HasOne(l => l.Student).WithMany().HasForeignKey(l => l.StudentId).OnDelete(DeleteBehavior.SetNull);
     }
 
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
