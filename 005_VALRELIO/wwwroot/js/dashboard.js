@@ -1,5 +1,5 @@
 // Dashboard script: the hooks the views carry (live filters, child finder and card, daily-choice
-// cancellation, filter pills, codes chips, the cancellation wizard and the history detail).
+// cancellation, filter pills, codes chips, the offering combobox, the cancellation wizard and the history detail).
 (function () {
     "use strict";
 
@@ -178,6 +178,34 @@
         });
         if (codesSearch) { codesSearch.addEventListener("input", applyCodes); }
     }
+
+    // Combobox: a search field narrows the select's options by data-label; the chosen option's data-detail shows below.
+    $$("select.js-combobox").forEach(function (select) {
+        var search = document.createElement("input");
+        search.type = "search";
+        search.className = "combobox-search";
+        search.placeholder = select.getAttribute("data-placeholder") || "";
+        var detail = document.createElement("small");
+        detail.className = "combobox-detail";
+        select.parentNode.insertBefore(search, select);
+        select.parentNode.insertBefore(detail, select.nextSibling);
+        var options = $$("option[data-label]", select);
+        var showDetail = function () {
+            var chosen = select.options[select.selectedIndex];
+            detail.textContent = chosen ? chosen.getAttribute("data-detail") || "" : "";
+        };
+        search.addEventListener("input", function () {
+            var query = norm(search.value.trim());
+            var hits = options.filter(function (o) {
+                o.hidden = norm(o.getAttribute("data-label")).indexOf(query) < 0;
+                return !o.hidden;
+            });
+            if (hits.indexOf(select.options[select.selectedIndex]) < 0) { select.value = hits.length > 0 && query ? hits[0].value : ""; }
+            showDetail();
+        });
+        select.addEventListener("change", showDetail);
+        showDetail();
+    });
 
     // Cancellation wizard: choose, preview by fetch, send by POST.
     var wizard = $("#ausfall-wizard");
