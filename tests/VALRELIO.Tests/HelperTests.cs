@@ -40,6 +40,15 @@ public class HelperTests
     }
 
     [Fact]
+    public void EntitiesAnswerARequestForEntityLevelErrors()
+    {
+        Assert.Null(new Student().GetErrors(null));
+        Assert.Null(new StampedEntity().GetErrors(null));
+    }
+
+    private sealed class StampedEntity : VALRELIO.Entities.Alternative.BaseEntityDateTime { }
+
+    [Fact]
     public void DanisCsvSortsGuessesGradeAndSplitsEmails()
     {
         var csv = DanisExporter.BuildCsv(new[]

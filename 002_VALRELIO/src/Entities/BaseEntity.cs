@@ -19,9 +19,9 @@ namespace VALRELIO.Entities
     public abstract class BaseEntity : INotifyPropertyChanged, INotifyDataErrorInfo
     {
         /// <summary>
-        /// Equality depends only on Id, not on the runtime type, so two unsaved entities with Id 0
-        /// are equal, as are two different entity types with the same Id. Id must not change while
-        /// an instance is in a hashed collection.
+        /// Equality depends only on Id, not on the runtime type, so two different entity types with
+        /// the same Id are equal; an unsaved entity (Id 0) equals only itself. Id must not change
+        /// while an instance is in a hashed collection.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -31,7 +31,7 @@ namespace VALRELIO.Entities
             }
             else
             {
-                return ((BaseEntity)obj).Id == Id;
+                return ((BaseEntity)obj).Id == Id && (Id != 0 || ReferenceEquals(obj, this));
             }
         }
 
@@ -60,9 +60,9 @@ namespace VALRELIO.Entities
 
         public System.Collections.IEnumerable GetErrors(string propertyName)
         {
-            // Returns null when the property has no stored errors. A null name makes the
-            // concurrent dictionary throw ArgumentNullException.
-            errors.TryGetValue(propertyName, out var errorsForName);
+            // Returns null when the property has no stored errors, and for a null name (no
+            // entity-level errors are stored).
+            errors.TryGetValue(propertyName ?? string.Empty, out var errorsForName);
             return errorsForName;
         }
 
@@ -85,9 +85,8 @@ namespace VALRELIO.Entities
 
             foreach (var kv in errors.ToList())
             {
-                // Clears stored keys that no current result names. With a propertyName, keys
-                // before it are removed silently, only that key raises ErrorsChanged, and the loop
-                // stops there.
+                // Clears stored keys that no current result names. With a propertyName, the other
+                // keys are removed silently and only that key raises ErrorsChanged.
                 if (results.All(r => r.MemberNames.All(m => m != kv.Key)))
                 {
                     errors.TryRemove(kv.Key, out var outErrors);
@@ -98,7 +97,6 @@ namespace VALRELIO.Entities
                     else if (kv.Key == propertyName)
                     {
                         OnErrorsChanged(kv.Key);
-                        break;
                     }
                 }
             }
@@ -120,9 +118,6 @@ namespace VALRELIO.Entities
                 else if (group.Key == propertyName)
                 {
                     OnErrorsChanged(group.Key);
-                    // Same early stop as the clearing pass: groups after the named property are
-                    // not stored until a later call.
-                    break;
                 }
             }
         }

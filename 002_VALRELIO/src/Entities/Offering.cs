@@ -208,6 +208,8 @@ public class Offering : BaseEntity
         {
             isPublic = value;
             RaisePropertyChanged(nameof(IsPublic));
+            RaisePropertyChanged(nameof(IsOnlinePublished));
+            RaisePropertyChanged(nameof(OnlinePublishStatus));
         }
     }
 
@@ -223,6 +225,7 @@ public class Offering : BaseEntity
             onlinePublishedAt = value;
             RaisePropertyChanged(nameof(OnlinePublishedAt));
             RaisePropertyChanged(nameof(IsOnlinePublished));
+            RaisePropertyChanged(nameof(OnlinePublishStatus));
         }
     }
 

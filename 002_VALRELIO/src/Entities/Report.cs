@@ -180,11 +180,11 @@ public class Report
         collection[GROUP_COUNT] = new ReportLine()
         {
             Description = "Gruppen",
-            Mon = Math.Round(collection[STUDENT_COUNT].Mon / key) == 0 && collection[STUDENT_COUNT].Mon != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Mon / key),
-            Tue = Math.Round(collection[STUDENT_COUNT].Tue / key) == 0 && collection[STUDENT_COUNT].Tue != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Tue / key),
-            Wed = Math.Round(collection[STUDENT_COUNT].Wed / key) == 0 && collection[STUDENT_COUNT].Wed != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Wed / key),
-            Thu = Math.Round(collection[STUDENT_COUNT].Thu / key) == 0 && collection[STUDENT_COUNT].Thu != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Thu / key),
-            Fri = Math.Round(collection[STUDENT_COUNT].Fri / key) == 0 && collection[STUDENT_COUNT].Fri != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Fri / key)
+            Mon = Math.Round(collection[STUDENT_COUNT].Mon / key, MidpointRounding.AwayFromZero) == 0 && collection[STUDENT_COUNT].Mon != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Mon / key, MidpointRounding.AwayFromZero),
+            Tue = Math.Round(collection[STUDENT_COUNT].Tue / key, MidpointRounding.AwayFromZero) == 0 && collection[STUDENT_COUNT].Tue != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Tue / key, MidpointRounding.AwayFromZero),
+            Wed = Math.Round(collection[STUDENT_COUNT].Wed / key, MidpointRounding.AwayFromZero) == 0 && collection[STUDENT_COUNT].Wed != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Wed / key, MidpointRounding.AwayFromZero),
+            Thu = Math.Round(collection[STUDENT_COUNT].Thu / key, MidpointRounding.AwayFromZero) == 0 && collection[STUDENT_COUNT].Thu != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Thu / key, MidpointRounding.AwayFromZero),
+            Fri = Math.Round(collection[STUDENT_COUNT].Fri / key, MidpointRounding.AwayFromZero) == 0 && collection[STUDENT_COUNT].Fri != 0 ? 1 : Math.Round(collection[STUDENT_COUNT].Fri / key, MidpointRounding.AwayFromZero)
         };
         collection[FACTOR] = new ReportLine()
         {

@@ -78,6 +78,7 @@ namespace VALRELIO.Entities
             { 
                 needsSpecialEducation = value;
                 RaisePropertyChanged(nameof(NeedsSpecialEducation));
+                RaisePropertyChanged(nameof(NeedsSpecialEducationString));
             }
         }
         private bool needsSpecialEducation;
@@ -94,6 +95,7 @@ namespace VALRELIO.Entities
             { 
                 isBusChild = value;
                 RaisePropertyChanged(nameof(IsBusChild));
+                RaisePropertyChanged(nameof(IsBusChildString));
             }
         }
         private bool isBusChild;
@@ -135,6 +137,7 @@ namespace VALRELIO.Entities
                 onlineRegistrationCode = value;
                 RaisePropertyChanged(nameof(OnlineRegistrationCode));
                 RaisePropertyChanged(nameof(IsOnlineRegistrationActive));
+                RaisePropertyChanged(nameof(OnlineRegistrationStatus));
             }
         }
         private string? onlineRegistrationCode;
@@ -148,6 +151,7 @@ namespace VALRELIO.Entities
                 onlineRegistrationUploadedAt = value;
                 RaisePropertyChanged(nameof(OnlineRegistrationUploadedAt));
                 RaisePropertyChanged(nameof(IsOnlineRegistrationActive));
+                RaisePropertyChanged(nameof(OnlineRegistrationStatus));
             }
         }
         private DateTime? onlineRegistrationUploadedAt;

@@ -70,7 +70,7 @@ namespace VALRELIO.Entities.Alternative
         /// <returns></returns>
         public IEnumerable GetErrors(string propertyName) {
             List<string> propertyErrors;
-            errors.TryGetValue(propertyName, out propertyErrors);
+            errors.TryGetValue(propertyName ?? string.Empty, out propertyErrors);
             return propertyErrors;
         }
 
@@ -118,7 +118,6 @@ namespace VALRELIO.Entities.Alternative
                         OnErrorsChanged(kv.Key);
                     } else if (kv.Key == propertyName) {
                         OnErrorsChanged(kv.Key);
-                        break; // leave the loop now
                     }
                 }
             }
@@ -150,7 +149,6 @@ namespace VALRELIO.Entities.Alternative
                     OnErrorsChanged(item.Key);
                 } else if (item.Key == propertyName) {
                     OnErrorsChanged(item.Key);
-                    return; // leave the method now
                 }
             }
         }
@@ -164,7 +162,7 @@ namespace VALRELIO.Entities.Alternative
             if (!(obj is BaseEntityDateTime entity))
                 return false;
 
-            return entity.Id == this.Id;
+            return entity.Id == this.Id && (this.Id != 0 || ReferenceEquals(entity, this));
         }
 
         /// <summary>
