@@ -77,10 +77,13 @@ public class PersistenceTests
     public async Task InitializeCreatesADatabaseThatUpgradesAndWorks()
     {
         using var db = new TempDatabase();
+        Assert.False(PersistenceServiceExtensions.TryOpenSqliteDatabase(db.Path));
+        Assert.False(File.Exists(db.Path));
         await using var provider = db.BuildPersistence();
         await provider.InitializeDatabaseAsync();
         await UpgradeAsync(provider);
         await UpgradeAsync(provider);
+        Assert.True(PersistenceServiceExtensions.TryOpenSqliteDatabase(db.Path));
 
         Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name = 'DashboardUsers'"));
         Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name = 'IX_Participations_Student_Id_OfferingId'"));
@@ -98,6 +101,12 @@ public class PersistenceTests
         Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM AppSettings WHERE Id = 1"));
         Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('EmailLogs') AND sql LIKE '%TestMode%'"));
         await WriteAndReadEverySetAsync(provider);
+
+        // A connection that the caller holds open (here the only copy of an in-memory database) stays open.
+        await using var memory = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseSqlite("Data Source=:memory:").Options);
+        await memory.Database.OpenConnectionAsync();
+        await new SchemaUpgradeService(memory, Microsoft.Extensions.Logging.Abstractions.NullLogger<SchemaUpgradeService>.Instance).EnsureSchemaUpToDateAsync();
+        Assert.Equal(1, await memory.AppSettings.CountAsync());
     }
 
     [Fact]

@@ -349,7 +349,8 @@ public static class PersistenceServiceExtensions
     }
 
     /// <summary>
-    /// Prüft schnell, ob die SQLite-Datei geöffnet und gelesen werden kann.
+    /// Prüft schnell, ob die SQLite-Datei geöffnet und gelesen werden kann. Eine fehlende Datei
+    /// wird dabei nicht angelegt.
     /// </summary>
     public static bool TryOpenSqliteDatabase(string? databasePath, ILogger? logger = null)
     {
@@ -362,7 +363,7 @@ public static class PersistenceServiceExtensions
 
         try
         {
-            connection = new SqliteConnection(FormatSqliteConnectionString(databasePath));
+            connection = new SqliteConnection(FormatSqliteConnectionString(databasePath) + ";Mode=ReadWrite");
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = "SELECT 1;";

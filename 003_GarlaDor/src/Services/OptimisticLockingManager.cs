@@ -180,7 +180,7 @@ namespace GarlaDor.Services
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Could not check for RowVersion column in table {TableName}", tableName);
-                return false;
+                throw;
             }
         }
 

@@ -17,7 +17,7 @@ public partial class SchemaUpgradeService
     /// </summary>
     public async Task EnsureBusInfoColumnAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 
@@ -53,7 +53,7 @@ public partial class SchemaUpgradeService
     /// </summary>
     public async Task EnsureEmailColumnAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 
@@ -89,7 +89,7 @@ public partial class SchemaUpgradeService
     /// </summary>
     public async Task EnsureIsBusChildColumnAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 

@@ -13,8 +13,7 @@ public partial class SchemaUpgradeService
         try
         {
             connection = _applicationDbContext.Database.GetDbConnection();
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             DbCommand? cmd = null;
             try
@@ -65,7 +64,7 @@ public partial class SchemaUpgradeService
         finally
         {
             if (connection != null)
-                await connection.DisposeAsync();
+                await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 
@@ -75,8 +74,7 @@ public partial class SchemaUpgradeService
         try
         {
             connection = _applicationDbContext.Database.GetDbConnection();
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             DbCommand? cmd = null;
             try
@@ -127,7 +125,7 @@ public partial class SchemaUpgradeService
         finally
         {
             if (connection != null)
-                await connection.DisposeAsync();
+                await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 
@@ -137,8 +135,7 @@ public partial class SchemaUpgradeService
         try
         {
             connection = _applicationDbContext.Database.GetDbConnection();
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             DbCommand? cmd = null;
             try
@@ -178,7 +175,7 @@ public partial class SchemaUpgradeService
         finally
         {
             if (connection != null)
-                await connection.DisposeAsync();
+                await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 }

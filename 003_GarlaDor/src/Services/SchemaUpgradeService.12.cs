@@ -11,7 +11,7 @@ public partial class SchemaUpgradeService
 {
     private async Task EnsureColorColumnExists()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open) await connection.OpenAsync();
 
         const string tableName  = "Teachers";
@@ -52,7 +52,7 @@ public partial class SchemaUpgradeService
 
     private async Task EnsureTeacherDocumentsTableExists()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open) await connection.OpenAsync();
 
         const string tableName = "TeacherDocuments";
@@ -110,7 +110,7 @@ public partial class SchemaUpgradeService
 
     private async Task EnsureTeacherColumnExists(string columnName)
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open) await connection.OpenAsync();
 
         const string tableName = "Teachers";

@@ -8,7 +8,7 @@ namespace GarlaDor.Services
     {
         private async Task EnsureOfferingTypeColumnAsync()
         {
-            await using var conn = _applicationDbContext.Database.GetDbConnection();
+            var conn = _applicationDbContext.Database.GetDbConnection();
             if (conn.State != ConnectionState.Open)
                 await conn.OpenAsync();
 
@@ -42,7 +42,7 @@ namespace GarlaDor.Services
 
         private async Task EnsureSchoolClassesPluralTableAsync()
         {
-            await using var conn = _applicationDbContext.Database.GetDbConnection();
+            var conn = _applicationDbContext.Database.GetDbConnection();
             if (conn.State != ConnectionState.Open)
                 await conn.OpenAsync();
 

@@ -12,8 +12,7 @@ public partial class SchemaUpgradeService
         var connection = _applicationDbContext.Database.GetDbConnection();
         try
         {
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             bool columnExists;
             await using (var checkCommand = connection.CreateCommand())
@@ -50,7 +49,7 @@ public partial class SchemaUpgradeService
         }
         finally
         {
-            await connection.DisposeAsync();
+            await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 
@@ -59,8 +58,7 @@ public partial class SchemaUpgradeService
         var connection = _applicationDbContext.Database.GetDbConnection();
         try
         {
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             await using (var checkCommand = connection.CreateCommand())
             {
@@ -107,7 +105,7 @@ public partial class SchemaUpgradeService
         }
         finally
         {
-            await connection.DisposeAsync();
+            await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 
@@ -116,8 +114,7 @@ public partial class SchemaUpgradeService
         var connection = _applicationDbContext.Database.GetDbConnection();
         try
         {
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             await using var checkCommand = connection.CreateCommand();
             checkCommand.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name=@tbl";
@@ -160,7 +157,7 @@ public partial class SchemaUpgradeService
         }
         finally
         {
-            await connection.DisposeAsync();
+            await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 }

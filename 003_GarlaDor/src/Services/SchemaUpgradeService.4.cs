@@ -14,7 +14,7 @@ namespace GarlaDor.Services
     {
         public async Task EnsureAppSettingsTableExistsAsync()
         {
-            await using var connection = _applicationDbContext.Database.GetDbConnection();
+            var connection = _applicationDbContext.Database.GetDbConnection();
             if (connection.State != ConnectionState.Open)
                 await connection.OpenAsync();
 
@@ -110,7 +110,7 @@ namespace GarlaDor.Services
 
         public async Task EnsureAttendanceTableExistsAsync()
         {
-            await using var connection = _applicationDbContext.Database.GetDbConnection();
+            var connection = _applicationDbContext.Database.GetDbConnection();
             if (connection.State != ConnectionState.Open)
                 await connection.OpenAsync();
 

@@ -10,7 +10,7 @@ public partial class SchemaUpgradeService
 {
     private async Task EnsureContactInformationTableExistsAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != System.Data.ConnectionState.Open)
         {
             await connection.OpenAsync();
@@ -53,7 +53,7 @@ public partial class SchemaUpgradeService
 
     private async Task EnsureCourseRecordsTableExistsAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != System.Data.ConnectionState.Open)
         {
             await connection.OpenAsync();

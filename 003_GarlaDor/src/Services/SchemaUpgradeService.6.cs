@@ -17,7 +17,7 @@ namespace GarlaDor.Services
         /// </summary>
         public async Task EnsureDayReassignmentsTableAsync()
         {
-            await using var connection = _applicationDbContext.Database.GetDbConnection();
+            var connection = _applicationDbContext.Database.GetDbConnection();
             if (connection.State != System.Data.ConnectionState.Open)
                 await connection.OpenAsync();
 
@@ -82,7 +82,7 @@ namespace GarlaDor.Services
         /// </summary>
         public async Task EnsureDocumentsTableAsync()
         {
-            await using var connection = _applicationDbContext.Database.GetDbConnection();
+            var connection = _applicationDbContext.Database.GetDbConnection();
             if (connection.State != System.Data.ConnectionState.Open)
                 await connection.OpenAsync();
 

@@ -23,10 +23,7 @@ namespace GarlaDor.Services
 
             try
             {
-                if (conn.State != System.Data.ConnectionState.Open)
-                {
-                    await conn.OpenAsync();
-                }
+                await _applicationDbContext.Database.OpenConnectionAsync();
 
                 System.Data.Common.DbCommand cmd = conn.CreateCommand();
                 try
@@ -73,7 +70,7 @@ namespace GarlaDor.Services
             {
                 if (conn != null)
                 {
-                    await conn.DisposeAsync();
+                    await _applicationDbContext.Database.CloseConnectionAsync();
                 }
             }
         }
@@ -88,10 +85,7 @@ namespace GarlaDor.Services
 
             try
             {
-                if (conn.State != System.Data.ConnectionState.Open)
-                {
-                    await conn.OpenAsync();
-                }
+                await _applicationDbContext.Database.OpenConnectionAsync();
 
                 System.Data.Common.DbCommand cmd = conn.CreateCommand();
                 try
@@ -138,7 +132,7 @@ namespace GarlaDor.Services
             {
                 if (conn != null)
                 {
-                    await conn.DisposeAsync();
+                    await _applicationDbContext.Database.CloseConnectionAsync();
                 }
             }
         }
@@ -153,10 +147,7 @@ namespace GarlaDor.Services
 
             try
             {
-                if (conn.State != System.Data.ConnectionState.Open)
-                {
-                    await conn.OpenAsync();
-                }
+                await _applicationDbContext.Database.OpenConnectionAsync();
 
                 System.Data.Common.DbCommand cmd = conn.CreateCommand();
                 try
@@ -203,7 +194,7 @@ namespace GarlaDor.Services
             {
                 if (conn != null)
                 {
-                    await conn.DisposeAsync();
+                    await _applicationDbContext.Database.CloseConnectionAsync();
                 }
             }
         }

@@ -21,8 +21,7 @@ public partial class SchemaUpgradeService
         
         try
         {
-            if (connection.State != ConnectionState.Open)
-                await connection.OpenAsync();
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             // Prüfe, ob die Tabelle bereits existiert
             await using var command = connection.CreateCommand();
@@ -73,13 +72,13 @@ public partial class SchemaUpgradeService
         }
         finally
         {
-            await connection.DisposeAsync();
+            await _applicationDbContext.Database.CloseConnectionAsync();
         }
     }
 
     private async Task AddColumnIfNotExistsAsync(string columnName)
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         if (connection.State != System.Data.ConnectionState.Open)
             await connection.OpenAsync();
         await using var command = connection.CreateCommand();

@@ -11,7 +11,7 @@ public partial class SchemaUpgradeService
     /// </summary>
     public async Task EnsureNewTablesExistAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
@@ -76,7 +76,7 @@ public partial class SchemaUpgradeService
     /// </summary>
     public async Task EnsurePickupAuthorizationsTableExistsAsync()
     {
-        await using var connection = _applicationDbContext.Database.GetDbConnection();
+        var connection = _applicationDbContext.Database.GetDbConnection();
         
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();

@@ -151,10 +151,7 @@ public partial class SchemaUpgradeService
         var connection = _applicationDbContext.Database.GetDbConnection();
         try
         {
-            if (connection.State != ConnectionState.Open)
-            {
-                await connection.OpenAsync();
-            }
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             await RedundantParticipationRepair.RepairAsync(connection, null, _logger);
         }
@@ -162,7 +159,7 @@ public partial class SchemaUpgradeService
         {
             if (connection is not null)
             {
-                await connection.DisposeAsync();
+                await _applicationDbContext.Database.CloseConnectionAsync();
             }
         }
     }
@@ -496,10 +493,7 @@ CREATE TABLE AppSettings (
         var connection = _applicationDbContext.Database.GetDbConnection();
         try
         {
-            if (connection.State != ConnectionState.Open)
-            {
-                await connection.OpenAsync();
-            }
+            await _applicationDbContext.Database.OpenConnectionAsync();
 
             using var command = connection.CreateCommand();
             command.CommandText = "INSERT OR IGNORE INTO AppSettings (Id, SchoolYear, Assistants, SocialWorkers, Management, RowVersion, AttendanceIntensity, AttendanceIntervalMinutes, AllowAgWishRanking)"
@@ -510,7 +504,7 @@ CREATE TABLE AppSettings (
         {
             if (connection is not null)
             {
-                await connection.DisposeAsync();
+                await _applicationDbContext.Database.CloseConnectionAsync();
             }
         }
     }
