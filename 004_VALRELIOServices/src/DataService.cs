@@ -2354,7 +2354,9 @@ namespace VALRELIO.Services
             {
                 _logger.LogDebug("Executing advanced operation (async with result)");
                 var context = _unitOfWork.GetDbContext();
-                var result = await operation(context);
+                TResult result = default!;
+                // Serialise via the SQL gate – the singleton DbContext is shared with concurrent operations.
+                await WithDbGateAsync(async () => result = await operation(context));
                 _logger.LogDebug("Advanced operation completed successfully");
                 return result;
             }

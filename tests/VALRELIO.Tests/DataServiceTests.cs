@@ -145,6 +145,14 @@ public sealed class DataServiceTests : IAsyncLifetime, IDisposable
         var result = await Data.ExecuteQueryAsync("SELECT FirstName FROM Students WHERE LastName = @p0", "Adam");
         Assert.Equal("Mia", result.Data.Rows[0]["FirstName"]);
 
+        // A command waits while another operation works on the shared context.
+        var release = new TaskCompletionSource();
+        var running = Data.ExecuteAdvancedOperationAsync(async _ => await release.Task);
+        var waiting = Data.ExecuteCommandAsync("UPDATE Students SET AddInfo = @p0", "Hut");
+        Assert.False(waiting.IsCompleted);
+        release.SetResult();
+        await running;
+        Assert.Equal(1, await waiting);
         Assert.Equal(1, await Data.ExecuteCommandAsync("UPDATE Students SET AddInfo = @p0", "Brille"));
         Assert.Equal(1, await Data.ExecuteCommandInTransactionAsync("UPDATE Students SET FirstName = @p0", "Mila"));
         Assert.Equal(new[] { 1, 1 }, await Data.ExecuteMultipleCommandsInTransactionAsync(
