@@ -130,7 +130,12 @@ public class DashboardAccountTests
     [InlineData(null, null, "Heute im Blick")]
     public async Task DayOverviewShowsTheOperationsHome(string? role, string? name, string heading)
     {
-        using var db = await CreateSchoolAsync();
+        // Ida's code is Mia's once trimmed and upper-cased; the local data stays available.
+        using var db = await CreateSchoolAsync(ctx =>
+        {
+            ctx.Students.Local.Single(s => s.FirstName == "Ida").OnlineRegistrationCode = " mia1 ";
+            return ctx.SaveChangesAsync();
+        });
         await using var app = new DashboardApp(db, requireLogin: role != null);
         HttpClient client;
         if (role != null)
@@ -162,6 +167,12 @@ public class DashboardAccountTests
         var html = await PageAsync(app.Browser(), "");
         Assert.Contains("Keine Datenquelle ist erreichbar.", html);
         Assert.False(File.Exists(db.Path));
+
+        // The online app answers but offers nothing today: the demo data that fills the page is named as such.
+        await using var demoApp = new DashboardApp(db, requireLogin: false, services: s => s
+            .AddSingleton<IOnlineParentAppClient>(new FakeOnlineParentApp())
+            .Configure<VALRELIO.Dashboard.Service.Models.DashboardOptions>(o => o.UseDemoDataWhenUnavailable = true));
+        Assert.Contains("Beispieldaten aktiv", await PageAsync(demoApp.Browser(), ""));
     }
 
     [Fact]

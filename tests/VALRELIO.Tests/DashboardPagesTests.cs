@@ -38,6 +38,7 @@ public class DashboardPagesTests
         var fake = new FakeOnlineParentApp();
         var mondayAg = (int)db.Scalar("SELECT Id FROM Offerings WHERE Acronym = 'CH' AND Day = 0");
         fake.ParentSelections.Add(new ParentSelectionDto(" mia1 ", new[] { mondayAg, 999 }, new DateTime(2026, 12, 14, 7, 30, 0)));
+        fake.ParentSelections.Add(new ParentSelectionDto("GONE9", new[] { mondayAg }, new DateTime(2026, 12, 14, 7, 45, 0)));
         await using var app = WithFake(db, fake);
         app.AddUser("vera", "Vera Wald", "Verwaltung");
         var client = await SignInAsync(app, "vera");
@@ -46,6 +47,7 @@ public class DashboardPagesTests
         Assert.Contains("Mia Adam", submitted);
         Assert.DoesNotContain("Ben Kurz", submitted);
         Assert.Contains("<strong>1</strong><span>abgegeben</span>", submitted);
+        Assert.Contains("<strong>2</strong><span>offen</span>", submitted);
         var miaId = db.Scalar("SELECT Id FROM Students WHERE FirstName = 'Mia'");
         var child = await PageAsync(client, $"wochenwahl/kind/{miaId}");
         Assert.Contains("Chor", child);
@@ -234,6 +236,8 @@ public class DashboardPagesTests
         var overview = await PageAsync(eva, $"kursdoku?angebot={offeringId}");
         Assert.Contains("Mia Adam", overview);
         Assert.Contains("Ben Kurz", overview);
+        Assert.DoesNotContain("Datenbank ist nicht erreichbar", overview);
+        Assert.DoesNotContain("Datenbank ist nicht erreichbar", await PageAsync(eva, "kursdoku"));
 
         var created = await FollowAsync(eva, await PostAsync(eva, $"kursdoku?angebot={offeringId}", "kursdoku/eintrag",
             ("offeringId", offeringId), ("studentId", miaId), ("datum", "2026-12-14"), ("teilnahme", "1"), ("mitarbeit", "2"), ("beobachtung", "trifft gut"), ("herkunft", "kind")));
@@ -253,6 +257,9 @@ public class DashboardPagesTests
         Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM CourseRecords WHERE RecordedBy = 'Vera Wald'"));
         await PostAsync(vera, $"kursdoku/kind/{miaId}?angebot={offeringId}", "kursdoku/eintrag/loeschen", ("recordId", recordId), ("offeringId", offeringId), ("studentId", miaId));
         Assert.Equal(0, db.Scalar("SELECT COUNT(*) FROM CourseRecords"));
+
+        File.Move(db.Path, db.Path + ".weg");
+        Assert.Contains("Datenbank ist nicht erreichbar", await PageAsync(vera, "kursdoku"));
     }
 
     [Fact]

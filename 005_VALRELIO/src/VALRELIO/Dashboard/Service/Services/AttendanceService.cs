@@ -838,6 +838,7 @@ public sealed class AttendanceService : IAttendanceService
         var groups = await context.AttendanceEntries.IgnoreAutoIncludes()
             .AsNoTracking()
             .Where(e => e.Date == today)
+            .Where(e => e.Student.SchoolClass == null || !e.Student.SchoolClass.Absent)
             .GroupBy(e => e.Status)
             .Select(g => new { Status = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
@@ -845,7 +846,7 @@ public sealed class AttendanceService : IAttendanceService
         var present = groups.FirstOrDefault(x => x.Status == AttendanceStatus.PRESENT)?.Count ?? 0;
         var absent = groups.FirstOrDefault(x => x.Status == AttendanceStatus.ABSENT)?.Count ?? 0;
         var pickedUp = groups.FirstOrDefault(x => x.Status == AttendanceStatus.PICKED_UP)?.Count ?? 0;
-        // Children of absent school classes do not count as unrecorded.
+        // Children of absent school classes count neither as recorded nor as unrecorded, as on the page.
         var leadCount = await context.Students.IgnoreAutoIncludes()
             .AsNoTracking()
             .Where(s => s.SchoolClass == null || !s.SchoolClass.Absent)

@@ -110,7 +110,8 @@ public sealed class DashboardDataService : IDashboardDataService
         var missingDailyStudents = CountDistinctStudents(dailySelectionCount);
 
         /// Fall back to demo data when there is neither local data nor any online daily offering
-        if (options.UseDemoDataWhenUnavailable && !localData.Available && dailyOfferings.Count == 0)
+        var demoDataActive = options.UseDemoDataWhenUnavailable && !localData.Available && dailyOfferings.Count == 0;
+        if (demoDataActive)
         {
             dailyOfferings = CreateDailyOfferings(today);
             missingSelections = CreateMissingSelections().ToList();
@@ -179,7 +180,6 @@ public sealed class DashboardDataService : IDashboardDataService
                 ])
         };
 
-        var demoDataActive = options.UseDemoDataWhenUnavailable && !localData.Available && !onlineParentAppAvailable;
         var sourceMessage = demoDataActive
             ? "Beispieldaten aktiv, bis lokale Datenbank und Online-App erreichbar sind."
             : BuildSourceMessage(localData.Available, onlineParentAppAvailable);
@@ -347,7 +347,7 @@ public sealed class DashboardDataService : IDashboardDataService
                     lunchItems,
                     missing,
                     studentsWithCode,
-                    studentsWithCode.ToDictionary(x => x.Code, x => x.StudentName),
+                    studentsWithCode.DistinctBy(x => x.Code).ToDictionary(x => x.Code, x => x.StudentName),
                     TeacherColorLookup(teachers),
                     students.Count);
             });

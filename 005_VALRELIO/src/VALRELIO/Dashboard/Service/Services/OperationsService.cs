@@ -1432,7 +1432,7 @@ public sealed class OperationsService : IOperationsService
             DateTime.Now,
             role,
             string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase),
-            !string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase),
+            string.Equals(role, "Admin", StringComparison.OrdinalIgnoreCase) || string.Equals(role, "Verwaltung", StringComparison.OrdinalIgnoreCase),
             displayName,
             null,
             false,

@@ -68,13 +68,14 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
             .Select(x => (DateTime?)x.UpdatedAt)
             .OrderByDescending(x => x)
             .FirstOrDefault();
+        var submittedCount = data.Students.Count(student => data.SelectionByCode.ContainsKey(NormalizeCode(student.OnlineRegistrationCode)));
 
         return new WeeklySelectionOverviewViewModel(
             SchoolName: GetSchoolName(),
             DataTimestamp: DateTime.Now,
             ChildrenTotal: data.Students.Count,
-            SubmittedCount: data.SelectionByCode.Count,
-            OpenCount: Math.Max(data.Students.Count - data.SelectionByCode.Count, 0),
+            SubmittedCount: submittedCount,
+            OpenCount: Math.Max(data.Students.Count - submittedCount, 0),
             LastSubmittedAt: lastUpdate,
             SchoolClasses: data.Students
                 .Select(x => x.SchoolClass?.Name ?? "-")
