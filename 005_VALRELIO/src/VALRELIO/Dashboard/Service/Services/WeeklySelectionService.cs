@@ -47,6 +47,7 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
             .OrderBy(x => x.SchoolClass)
             .ThenBy(x => x.StudentName)
             .ToList();
+        var submittedCount = rows.Count(x => x.HasSubmitted);
 
         if (!string.IsNullOrWhiteSpace(schoolClass))
         {
@@ -68,7 +69,6 @@ public sealed class WeeklySelectionService : IWeeklySelectionService
             .Select(x => (DateTime?)x.UpdatedAt)
             .OrderByDescending(x => x)
             .FirstOrDefault();
-        var submittedCount = data.Students.Count(student => data.SelectionByCode.ContainsKey(NormalizeCode(student.OnlineRegistrationCode)));
 
         return new WeeklySelectionOverviewViewModel(
             SchoolName: GetSchoolName(),
