@@ -25,13 +25,13 @@ namespace VALRELIO.Entities
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (!(obj is BaseEntity))
+            if (!(obj is BaseEntity entity))
             {
                 return false;
             }
             else
             {
-                return ((BaseEntity)obj).Id == Id && (Id != 0 || ReferenceEquals(obj, this));
+                return entity.Id == Id && (Id != 0 || ReferenceEquals(obj, this));
             }
         }
 
@@ -89,7 +89,7 @@ namespace VALRELIO.Entities
                 // keys are removed silently and only that key raises ErrorsChanged.
                 if (results.All(r => r.MemberNames.All(m => m != kv.Key)))
                 {
-                    errors.TryRemove(kv.Key, out var outErrors);
+                    errors.TryRemove(kv.Key, out _);
                     if (propertyName == null)
                     {
                         OnErrorsChanged(kv.Key);
@@ -107,7 +107,7 @@ namespace VALRELIO.Entities
                 var messages = group.Select(r => r.ErrorMessage).ToList();
                 if (errors.ContainsKey(group.Key))
                 {
-                    errors.TryRemove(group.Key, out var outErrors);
+                    errors.TryRemove(group.Key, out _);
                 }
                 errors.TryAdd(group.Key, messages);
 

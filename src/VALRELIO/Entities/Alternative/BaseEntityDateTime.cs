@@ -16,11 +16,11 @@ namespace VALRELIO.Entities.Alternative
     {
         public int Id { get; set; }
 
-        // DMH01: Automatic timestamp management for audit trail
+        // Automatic timestamp management for audit trail
         [ConcurrencyCheck]
         public DateTime LastModified { get; set; } = DateTime.UtcNow;
 
-        // DMH02: Control raiseProperyChanged calls, validations and DataErrorInfo enhancements
+        // Control RaisePropertyChanged calls, validations and DataErrorInfo enhancements
         #region INotifyPropertyChanged
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -30,7 +30,7 @@ namespace VALRELIO.Entities.Alternative
         /// </summary>
         /// <param name="propertyName"></param>
         public void RaisePropertyChanged(string propertyName) {
-            // DMH01: Update LastModified for all property changes except LastModified itself
+            // Update LastModified for all property changes except LastModified itself
             if (propertyName != nameof(LastModified)) {
                 LastModified = DateTime.UtcNow;
             }
@@ -105,15 +105,14 @@ namespace VALRELIO.Entities.Alternative
                 validationResults,
                 validateAllProperties: true);
 
-            // remove errors that are corrected and have not been updated yet (Bug #2 Fix)
+            // remove errors that are corrected and have not been updated yet
             foreach (var kv in errors.ToList()) {
                 // test if there is an errror for this key in the current validation result
                 if (validationResults.All(r => r.MemberNames.All(m => m != kv.Key))) {
                     // remove from the error dict as no error has been found
-                    List<string> outvar;
-                    errors.TryRemove(kv.Key, out outvar);
+                    errors.TryRemove(kv.Key, out _);
 
-                    // Bug #2 Fix: Fire error changed event if this should be property specific or for all
+                    // Fire error changed event if this should be property specific or for all
                     if (propertyName == null) {
                         OnErrorsChanged(kv.Key);
                     } else if (kv.Key == propertyName) {
@@ -137,14 +136,13 @@ namespace VALRELIO.Entities.Alternative
                 // check if the on error entry is already there or has changed 
                 // and needs update
                 if (this.errors.ContainsKey(item.Key)) {
-                    List<string> outvar;
-                    this.errors.TryRemove(item.Key, out outvar);
+                    this.errors.TryRemove(item.Key, out _);
                 }
 
                 // add new messages to errors dictionary
                 this.errors.TryAdd(item.Key, propertyMessages);
 
-                // Bug #2 Fix: Fire error changed event if this should be property specific or for all
+                // Fire error changed event if this should be property specific or for all
                 if (propertyName == null) {
                     OnErrorsChanged(item.Key);
                 } else if (item.Key == propertyName) {
@@ -156,7 +154,7 @@ namespace VALRELIO.Entities.Alternative
         #endregion
 
         /// <summary>
-        /// DMH03: Simplified equals operator comparing the Id
+        /// Simplified equals operator comparing the Id
         /// </summary>
         public override bool Equals(object obj) {
             if (!(obj is BaseEntityDateTime entity))
