@@ -409,9 +409,9 @@ public static class PersistenceServiceExtensions
     /// Registriert alle Services der GarlaDor-Assembly
     /// </summary>
     /// <param name="services">Die ServiceCollection</param>
-    /// <param name="connectionString">Der Pfad der Hauptdatenbank (ApplicationDbContext)</param>
+    /// <param name="databasePath">Der Pfad der Hauptdatenbank (ApplicationDbContext)</param>
     /// <returns>Die konfigurierte ServiceCollection für Method-Chaining</returns>
-    public static IServiceCollection AddGanztagsplanerPersistence(this IServiceCollection services, string connectionString)
+    public static IServiceCollection AddGanztagsplanerPersistence(this IServiceCollection services, string databasePath)
     {
         #region SQLite Provider-Registrierung
         
@@ -424,10 +424,10 @@ public static class PersistenceServiceExtensions
         #region SQLite Connection String Formatierung
 
         // Connection String für .gtp-Datenbank-Format anpassen - mit Anführungszeichen für Pfade mit Leerzeichen
-        var formattedConnectionString = FormatSqliteConnectionString(connectionString);
+        var formattedConnectionString = FormatSqliteConnectionString(databasePath);
 
         // backups.gtp im gleichen Datenbankverzeichnis
-        var backupConnectionString = FormatSqliteConnectionString(CreateBackupDatabasePath(connectionString));
+        var backupConnectionString = FormatSqliteConnectionString(CreateBackupDatabasePath(databasePath));
         
         #endregion
 
@@ -483,20 +483,20 @@ public static class PersistenceServiceExtensions
     /// Registriert alle Services der GarlaDor-Assembly mit getrennten Connection Strings
     /// </summary>
     /// <param name="services">Die ServiceCollection</param>
-    /// <param name="mainConnectionString">Der Pfad der Hauptdatenbank (ApplicationDbContext)</param>
-    /// <param name="backupConnectionString">Der Pfad der Backup-Datenbank (BackupDbContext)</param>
+    /// <param name="mainDatabasePath">Der Pfad der Hauptdatenbank (ApplicationDbContext)</param>
+    /// <param name="backupDatabasePath">Der Pfad der Backup-Datenbank (BackupDbContext)</param>
     /// <returns>Die konfigurierte ServiceCollection für Method-Chaining</returns>
-    public static IServiceCollection AddGanztagsplanerPersistence(this IServiceCollection services, string mainConnectionString, string? backupConnectionString = null)
+    public static IServiceCollection AddGanztagsplanerPersistence(this IServiceCollection services, string mainDatabasePath, string? backupDatabasePath = null)
     {
         #region SQLite Connection String Formatierung
 
         // Connection Strings für .gtp-Datenbank-Format anpassen - mit Anführungszeichen für Pfade mit Leerzeichen
-        var formattedMainConnectionString = FormatSqliteConnectionString(mainConnectionString);
+        var formattedMainConnectionString = FormatSqliteConnectionString(mainDatabasePath);
 
         // Backup connection string mit Standard-Pfad falls nicht angegeben
-        var formattedBackupConnectionString = backupConnectionString != null
-            ? FormatSqliteConnectionString(backupConnectionString)
-            : FormatSqliteConnectionString(CreateBackupDatabasePath(mainConnectionString));
+        var formattedBackupConnectionString = backupDatabasePath != null
+            ? FormatSqliteConnectionString(backupDatabasePath)
+            : FormatSqliteConnectionString(CreateBackupDatabasePath(mainDatabasePath));
 
         #endregion
 

@@ -190,7 +190,7 @@ namespace GarlaDor.Repositories
                     () => _context.Database.ExecuteSqlRawAsync(
                         "UPDATE Documents SET OnlineDocumentId = {0}, OnlinePublishedAt = {1}, RowVersion = COALESCE(RowVersion, 1) + 1 WHERE Id = {2}",
                         onlineDocumentId,
-                        publishedAt.HasValue ? (object)publishedAt.Value.ToString("yyyy-MM-dd HH:mm:ss") : null,
+                        publishedAt.HasValue ? publishedAt.Value.ToString("yyyy-MM-dd HH:mm:ss") : null,
                         id),
                     _logger);
             }

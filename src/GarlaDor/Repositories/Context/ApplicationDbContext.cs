@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using GarlaDor.Services;
 using Microsoft.Extensions.Logging;
 using VALRELIO.Entities;
 
@@ -44,7 +45,7 @@ public class ApplicationDbContext : DbContext
         modelBuilder.Entity<Participation>()
             .HasIndex(p => new { p.StudentId, p.OfferingId })
             .IsUnique()
-            .HasDatabaseName("IX_Participations_Student_Id_OfferingId");
+            .HasDatabaseName(RedundantParticipationRepair.UniqueIndexName);
         modelBuilder.Entity<OfferingSchoolClass>().HasIndex(l => new { l.OfferingId, l.SchoolClassId }).IsUnique();
         modelBuilder.Entity<AdHocOfferingSchoolClass>().HasIndex(l => new { l.AdHocOfferingId, l.SchoolClassId }).IsUnique();
         modelBuilder.Entity<AttendanceEntry>().HasIndex(a => new { a.StudentId, a.Date }).IsUnique();

@@ -25,7 +25,7 @@ public partial class SchemaUpgradeService
 
             // Prüfe, ob die Tabelle bereits existiert
             await using var command = connection.CreateCommand();
-            command.CommandText = $"SELECT name FROM sqlite_master WHERE type='table' AND name=@tbl";
+            command.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name=@tbl";
             var tableParam = command.CreateParameter();
             tableParam.ParameterName = "@tbl";
             tableParam.Value = "OfferingSchoolClasses";
@@ -62,11 +62,11 @@ public partial class SchemaUpgradeService
             await indexCommand.ExecuteNonQueryAsync();
 
             // Index für Performance
-            await using var gistCommand = connection.CreateCommand();
-            gistCommand.CommandText = @"
+            await using var schoolClassIndexCommand = connection.CreateCommand();
+            schoolClassIndexCommand.CommandText = @"
                     CREATE INDEX IX_OfferingSchoolClasses_SchoolClassId 
                     ON OfferingSchoolClasses (SchoolClassId)";
-            await gistCommand.ExecuteNonQueryAsync();
+            await schoolClassIndexCommand.ExecuteNonQueryAsync();
 
             _logger.LogInformation("Tabelle {Table} erfolgreich erstellt mit Indizes", "OfferingSchoolClasses");
         }
@@ -90,7 +90,7 @@ public partial class SchemaUpgradeService
         if (result != null && result != DBNull.Value)
             return;
         await using var alter = connection.CreateCommand();
-        alter.CommandText = $"ALTER TABLE {"Offerings"} ADD COLUMN \"{columnName?.Replace("\"", "\"\"")}\" TEXT";
+        alter.CommandText = $"ALTER TABLE Offerings ADD COLUMN \"{columnName?.Replace("\"", "\"\"")}\" TEXT";
         await alter.ExecuteNonQueryAsync();
         _logger.LogInformation("Spalte {Column} in {Table} erfolgreich hinzugefügt", columnName, "Offerings");
     }

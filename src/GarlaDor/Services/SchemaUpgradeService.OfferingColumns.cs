@@ -58,10 +58,10 @@ namespace GarlaDor.Services
 
                 // Spalte muss hinzugefügt werden
                 _logger.LogInformation("Spalte {Column} in {Table} fehlt – wird hinzugefügt", "OnlinePublishedAt", "Offerings");
-                await using (System.Data.Common.DbCommand cmdx = conn.CreateCommand())
+                await using (System.Data.Common.DbCommand alterCmd = conn.CreateCommand())
                 {
-                    cmdx.CommandText = "ALTER TABLE Offerings ADD COLUMN OnlinePublishedAt TEXT";
-                    await cmdx.ExecuteNonQueryAsync();
+                    alterCmd.CommandText = "ALTER TABLE Offerings ADD COLUMN OnlinePublishedAt TEXT";
+                    await alterCmd.ExecuteNonQueryAsync();
                 }
 
                 _logger.LogInformation("Spalte {Column} in {Table} erfolgreich hinzugefügt", "OnlinePublishedAt", "Offerings");
@@ -120,10 +120,10 @@ namespace GarlaDor.Services
 
                 // Spalte muss hinzugefügt werden
                 _logger.LogInformation("Spalte {Column} in {Table} fehlt – wird hinzugefügt", "IsPublic", "Offerings");
-                await using (System.Data.Common.DbCommand cmdx = conn.CreateCommand())
+                await using (System.Data.Common.DbCommand alterCmd = conn.CreateCommand())
                 {
-                    cmdx.CommandText = "ALTER TABLE Offerings ADD COLUMN IsPublic INTEGER NOT NULL DEFAULT 1";
-                    await cmdx.ExecuteNonQueryAsync();
+                    alterCmd.CommandText = "ALTER TABLE Offerings ADD COLUMN IsPublic INTEGER NOT NULL DEFAULT 1";
+                    await alterCmd.ExecuteNonQueryAsync();
                 }
 
                 _logger.LogInformation("Spalte {Column} in {Table} erfolgreich hinzugefügt", "IsPublic", "Offerings");
@@ -182,10 +182,10 @@ namespace GarlaDor.Services
 
                 // Spalte muss hinzugefügt werden
                 _logger.LogInformation("Spalte {Column} in {Table} fehlt – wird hinzugefügt", "MaxParticipants", "Offerings");
-                await using (System.Data.Common.DbCommand cmdx = conn.CreateCommand())
+                await using (System.Data.Common.DbCommand alterCmd = conn.CreateCommand())
                 {
-                    cmdx.CommandText = "ALTER TABLE Offerings ADD COLUMN MaxParticipants INTEGER";
-                    await cmdx.ExecuteNonQueryAsync();
+                    alterCmd.CommandText = "ALTER TABLE Offerings ADD COLUMN MaxParticipants INTEGER";
+                    await alterCmd.ExecuteNonQueryAsync();
                 }
 
                 _logger.LogInformation("Spalte {Column} in {Table} erfolgreich hinzugefügt", "MaxParticipants", "Offerings");
