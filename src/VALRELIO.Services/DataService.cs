@@ -1379,15 +1379,15 @@ namespace VALRELIO.Services
                     return;
                 }
 
-                var maxStufe = allClasses
+                var maxLevel = allClasses
                     .Select(sc => ExtractClassNumber(sc.Name))
                     .Where(n => n != int.MaxValue)
                     .DefaultIfEmpty(0)
                     .Max();
 
-                _logger.LogInformation("Highest class level found: {MaxLevel}", maxStufe);
+                _logger.LogInformation("Highest class level found: {MaxLevel}", maxLevel);
 
-                var highestClasses = allClasses.Where(sc => ExtractClassNumber(sc.Name) == maxStufe).ToList();
+                var highestClasses = allClasses.Where(sc => ExtractClassNumber(sc.Name) == maxLevel).ToList();
 
                 if (highestClasses.Any())
                 {
@@ -1399,7 +1399,7 @@ namespace VALRELIO.Services
                 foreach (var schoolClass in remainingClasses)
                 {
                     var currentNumber = ExtractClassNumber(schoolClass.Name);
-                    if (currentNumber != int.MaxValue && currentNumber < maxStufe)
+                    if (currentNumber != int.MaxValue && currentNumber < maxLevel)
                     {
                         var suffix = new string(schoolClass.Name.SkipWhile(ch => char.IsDigit(ch)).ToArray());
                         schoolClass.Name = (currentNumber + 1).ToString() + suffix;
