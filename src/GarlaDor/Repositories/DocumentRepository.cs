@@ -54,7 +54,7 @@ namespace GarlaDor.Repositories
             {
                 return await SqliteRetryHelper.ExecuteWithRetryAsync(
                     () => _dbSet.AsNoTracking()
-                        .Where(d => d.Scope == 3)
+                        .Where(d => d.Scope == DocumentScope.Student)
                         .Where(d => d.StudentId == studentId)
                         .OrderByDescending(d => d.CreatedAt)
                         .ThenByDescending(d => d.Id)
