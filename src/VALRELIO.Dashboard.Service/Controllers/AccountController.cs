@@ -47,7 +47,7 @@ public sealed class AccountController : Controller
     [HttpGet("anmeldung")]
     public IActionResult Login([FromQuery] string? returnUrl)
     {
-        if (User.Identity?.IsAuthenticated == true && !User.HasClaim(c => c.Type == "valrelio:guest"))
+        if (User.Identity?.IsAuthenticated == true && !User.HasClaim(c => c.Type == DashboardClaimTypes.Guest))
         {
             return RedirectToDashboard(returnUrl);
         }
@@ -106,7 +106,7 @@ public sealed class AccountController : Controller
             {
                 new Claim(ClaimTypes.NameIdentifier, user.Id.ToString(CultureInfo.InvariantCulture)),
                 new Claim(ClaimTypes.Name, user.DisplayName),
-                new Claim("valrelio:login", user.LoginName),
+                new Claim(DashboardClaimTypes.LoginName, user.LoginName),
                 new Claim(ClaimTypes.Role, user.Role)
             },
             CookieAuthenticationDefaults.AuthenticationScheme);
@@ -135,7 +135,7 @@ public sealed class AccountController : Controller
     }
 
     [HttpGet("passwort")]
-    [Authorize(Policy = "RequireBetreuung")]
+    [Authorize(Policy = DashboardPolicies.Betreuung)]
     public IActionResult Password()
     {
         if (IsGuest())
@@ -151,7 +151,7 @@ public sealed class AccountController : Controller
 
     [HttpPost("passwort")]
     [ValidateAntiForgeryToken]
-    [Authorize(Policy = "RequireBetreuung")]
+    [Authorize(Policy = DashboardPolicies.Betreuung)]
     public async Task<IActionResult> Password(
         [FromForm] string? currentPassword,
         [FromForm] string? newPassword,
@@ -186,7 +186,7 @@ public sealed class AccountController : Controller
             return View(model);
         }
 
-        var loginName = User.FindFirst("valrelio:login")?.Value ?? "";
+        var loginName = User.FindFirst(DashboardClaimTypes.LoginName)?.Value ?? "";
         var user = await _userStore.FindByLoginNameAsync(loginName, cancellationToken);
         var currentOk = PasswordHasher.Verify(
             currentPassword,
@@ -218,7 +218,7 @@ public sealed class AccountController : Controller
 
     private bool IsGuest()
     {
-        return User.HasClaim(c => c.Type == "valrelio:guest");
+        return User.HasClaim(c => c.Type == DashboardClaimTypes.Guest);
     }
 
     private IActionResult RedirectToLoginWithReturnUrl()

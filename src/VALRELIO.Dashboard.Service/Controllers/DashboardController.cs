@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace VALRELIO.Dashboard.Service.Controllers;
 
-[Authorize(Policy = "RequireBetreuung")]
+[Authorize(Policy = DashboardPolicies.Betreuung)]
 public sealed class DashboardController(
     IDashboardDataService dashboardDataService,
     IWeeklySelectionService weeklySelectionService,
@@ -33,7 +33,7 @@ public sealed class DashboardController(
     {
         var model = await _dashboardDataService.GetDashboardAsync(cancellationToken);
 
-        var isGuest = User.HasClaim(c => c.Type == "valrelio:guest");
+        var isGuest = User.HasClaim(c => c.Type == DashboardClaimTypes.Guest);
         // Rollen- und Benutzerangaben für die Startseite weitergeben.
         var role = isGuest
             ? "Gast"
@@ -73,7 +73,7 @@ public sealed class DashboardController(
     // Wochenwahl (nur Verwaltung).
 
     [HttpGet("wochenwahl")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> Weekly(
         [FromQuery] string? klasse,
         [FromQuery] string? status,
@@ -85,7 +85,7 @@ public sealed class DashboardController(
     }
 
     [HttpGet("wochenwahl/kind/{studentId:int}")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> WeeklyChild(int studentId, CancellationToken cancellationToken)
     {
         var model = await _weeklySelectionService.GetChildAsync(studentId, cancellationToken);
@@ -121,7 +121,7 @@ public sealed class DashboardController(
         return View(overview);
     }
     [HttpGet("dokumente/{documentId:int}")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> DocumentDownload(int documentId, CancellationToken cancellationToken)
     {
         if (!DocumentsEnabled)
@@ -172,7 +172,7 @@ public sealed class DashboardController(
     // Statistik: Auswertung der erfassten Anwesenheit.
 
     [HttpGet("statistik")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> Statistics(
         [FromQuery] string? von,
         [FromQuery] string? bis,
@@ -187,7 +187,7 @@ public sealed class DashboardController(
     // Tageswahl-Verlauf: wie viele Kinder welches Angebot pro Tag gewählt haben.
 
     [HttpGet("tageswahl-verlauf")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> DailySelectionHistory(
         [FromQuery] string? von,
         [FromQuery] string? bis,
@@ -203,7 +203,7 @@ public sealed class DashboardController(
     }
 
     [HttpGet("tageswahl-verlauf/export")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> DailySelectionHistoryExport(
         [FromQuery] string? von,
         [FromQuery] string? bis,
@@ -226,7 +226,7 @@ public sealed class DashboardController(
     // Verlauf löschen: entweder komplett oder nur für den gewählten Zeitraum.
 
     [HttpPost("tageswahl-verlauf/loeschen")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> DailySelectionHistoryDelete(
         [FromForm] string? von,
@@ -329,7 +329,7 @@ public sealed class DashboardController(
     }
 
     [HttpGet("statistik/export")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> StatisticsExport(
         [FromQuery] string? von,
         [FromQuery] string? bis,
@@ -522,7 +522,7 @@ public sealed class DashboardController(
     }
 
     [HttpGet("bemerkungen")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     public async Task<IActionResult> Notes(
         [FromQuery] string? von,
         [FromQuery] string? bis,
@@ -735,7 +735,7 @@ public sealed class DashboardController(
 
     private bool IsRealUser =>
         User.Identity?.IsAuthenticated == true
-        && !User.HasClaim(c => c.Type == "valrelio:guest");
+        && !User.HasClaim(c => c.Type == DashboardClaimTypes.Guest);
 
     private IActionResult? RejectAnonymousAttendanceWrite()
     {

@@ -10,7 +10,7 @@ namespace VALRELIO.Dashboard.Service.Controllers;
 // Hol- und Bringdienst und Kursbetrieb für den Dauerbetrieb. Anzeigen steht allen im für den
 // Tagesbetrieb freigeschalteten Bereich offen, Änderungen brauchen
 // Verwaltung plus eine persönliche Anmeldung.
-[Authorize(Policy = "RequireBetreuung")]
+[Authorize(Policy = DashboardPolicies.Betreuung)]
 public sealed class OperationsController : Controller
 {
     private readonly IOperationsService _operations;
@@ -70,7 +70,7 @@ public sealed class OperationsController : Controller
 
     // Hol- und Bringeintrag anlegen (ohne Id) oder aendern (mit Id).
     [HttpPost("kind/abholung")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> SavePickup(
@@ -92,7 +92,7 @@ public sealed class OperationsController : Controller
     }
 
     [HttpPost("kind/abholung/loeschen")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> DeletePickup([FromForm] int pickupId, [FromForm] int studentId, CancellationToken cancellationToken)
@@ -108,7 +108,7 @@ public sealed class OperationsController : Controller
 
     // Die Übersichtsseite der Organisation mit den Kennzahlen.
     [HttpGet("organisation")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Organisation(CancellationToken cancellationToken)
     {
@@ -119,7 +119,7 @@ public sealed class OperationsController : Controller
     // Ausfallmeldung für einen Kurs an einem Tag: die Vorschau zeigt, was gemeldet wird,
     // Senden meldet den Ausfall.
     [HttpGet("ausfall")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Ausfall(CancellationToken cancellationToken)
     {
@@ -127,7 +127,7 @@ public sealed class OperationsController : Controller
     }
 
     [HttpGet("ausfall/vorschau")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> AusfallVorschau([FromQuery] int offeringId, [FromQuery] string date, [FromQuery] string? info, CancellationToken cancellationToken)
     {
@@ -141,7 +141,7 @@ public sealed class OperationsController : Controller
     }
 
     [HttpPost("ausfall/senden")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> AusfallSenden([FromForm] int offeringId, [FromForm] string date, [FromForm] string? info, CancellationToken cancellationToken)
@@ -169,7 +169,7 @@ public sealed class OperationsController : Controller
 
     // Belegung der Kurse.
     [HttpGet("belegung")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Belegung(CancellationToken cancellationToken)
     {
@@ -178,7 +178,7 @@ public sealed class OperationsController : Controller
 
     // Umbuchung eines Kindes für heute von einem Kurs in einen anderen.
     [HttpGet("umbuchung")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Umbuchung(CancellationToken cancellationToken)
     {
@@ -186,7 +186,7 @@ public sealed class OperationsController : Controller
     }
 
     [HttpPost("umbuchung")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> UmbuchungSpeichern(
@@ -208,7 +208,7 @@ public sealed class OperationsController : Controller
 
     // Zurücksetzen einer Umbuchung auf die Stammbelegung.
     [HttpPost("umbuchung/loeschen")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> UmbuchungLoeschen([FromForm] int id, CancellationToken cancellationToken)
@@ -226,7 +226,7 @@ public sealed class OperationsController : Controller
 
     // Code Verwaltung: Zustand der Codes.
     [HttpGet("codes")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Codes(CancellationToken cancellationToken)
     {
@@ -235,7 +235,7 @@ public sealed class OperationsController : Controller
 
     // Kursübersicht mit dem Zustand der Kurse.
     [HttpGet("kursuebersicht")]
-    [Authorize(Policy = "RequireVerwaltung")]
+    [Authorize(Policy = DashboardPolicies.Verwaltung)]
     [DenyGuest]
     public async Task<IActionResult> Kursuebersicht(CancellationToken cancellationToken)
     {
@@ -258,7 +258,7 @@ public sealed class OperationsController : Controller
 
     private string CurrentName => User.Identity?.Name?.Trim() ?? "Gast";
 
-    private bool IsGuest => User.HasClaim(claim => claim.Type == "valrelio:guest");
+    private bool IsGuest => User.HasClaim(claim => claim.Type == DashboardClaimTypes.Guest);
 
     private bool IsRealUser => (User.Identity?.IsAuthenticated ?? false) && !IsGuest;
 

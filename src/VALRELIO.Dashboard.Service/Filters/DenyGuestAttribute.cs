@@ -1,4 +1,5 @@
 using VALRELIO.Dashboard.Service.Controllers;
+using VALRELIO.Dashboard.Service.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 
@@ -13,7 +14,7 @@ public sealed class DenyGuestAttribute : ActionFilterAttribute
     public override void OnActionExecuting(ActionExecutingContext context)
     {
         var user = context.HttpContext.User;
-        if (user.HasClaim(c => c.Type == "valrelio:guest"))
+        if (user.HasClaim(c => c.Type == DashboardClaimTypes.Guest))
         {
             var request = context.HttpContext.Request;
             var returnUrl = request.PathBase + request.Path + request.QueryString;

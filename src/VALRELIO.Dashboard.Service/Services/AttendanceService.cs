@@ -238,7 +238,7 @@ public sealed class AttendanceService : IAttendanceService
             StatusPresent => (AttendanceStatus?)AttendanceStatus.PRESENT,
             StatusAbsent => AttendanceStatus.ABSENT,
             StatusPickedUp => AttendanceStatus.PICKED_UP,
-            _ => (AttendanceStatus?)null
+            _ => null
         };
 
         if (!isReset && !parsedStatus.HasValue)

@@ -4,15 +4,13 @@ using VALRELIO.Dashboard.Service.Models;
 using GarlaDor.Repositories.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using VALRELIO.Entities;
 
 namespace VALRELIO.Dashboard.Service.Services;
 
 /// <inheritdoc cref="IDocumentService"/>
 public sealed class DocumentService : IDocumentService
 {
-    // DocumentableScopes.Student ist der Scope von Schülerdokumenten.
-    private const int ScopeStudent = 3;
-
     private readonly IOptionsMonitor<DashboardOptions> _options;
     private readonly ILogger<DocumentService> _logger;
 
@@ -65,7 +63,7 @@ public sealed class DocumentService : IDocumentService
                         WHERE Scope = $scope AND StudentId IS NOT NULL
                         ORDER BY CreatedAt DESC, Id DESC
                         """;
-                    AddParameter(command, "$scope", ScopeStudent);
+                    AddParameter(command, "$scope", DocumentScope.Student);
 
                     var documents = new Dictionary<int, List<StudentDocumentInfo>>();
 
@@ -136,7 +134,7 @@ public sealed class DocumentService : IDocumentService
                         WHERE Id = $id AND Scope = $scope
                         """;
                     AddParameter(command, "$id", documentId);
-                    AddParameter(command, "$scope", ScopeStudent);
+                    AddParameter(command, "$scope", DocumentScope.Student);
 
                     await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
                     if (!await reader.ReadAsync(cancellationToken))

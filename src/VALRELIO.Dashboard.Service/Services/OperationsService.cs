@@ -325,9 +325,9 @@ public sealed class OperationsService : IOperationsService
                     .ToList();
 
                 var localDate = date.Date;
-                var slotMismatch = MatchesOfferingDay(offering.Day, localDate);
+                var dateMatchesWeekday = MatchesOfferingDay(offering.Day, localDate);
                 string? hint = null;
-                if (!slotMismatch)
+                if (!dateMatchesWeekday)
                 {
                     hint = $"Hinweis: {OfferingLabel(offering)} findet laut Plan am {DayLabel(offering.Day)} statt.";
                 }
@@ -337,7 +337,7 @@ public sealed class OperationsService : IOperationsService
                     OfferingLabel(offering),
                     localDate,
                     TrimToNull(additionalInformation),
-                    slotMismatch,
+                    dateMatchesWeekday,
                     hint,
                     _mailer.IsConfigured(settings),
                     settings?.SmtpTestMode ?? false,
