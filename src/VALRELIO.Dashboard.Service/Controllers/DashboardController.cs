@@ -37,7 +37,7 @@ public sealed class DashboardController(
         // Rollen- und Benutzerangaben für die Startseite weitergeben.
         var role = isGuest
             ? "Gast"
-            : User.FindFirst(ClaimTypes.Role)?.Value ?? "Verwaltung";
+            : User.FindFirst(ClaimTypes.Role)?.Value ?? DashboardRoles.Verwaltung;
         var user = isGuest
             ? "Gast"
             : User.Identity?.Name?.Trim() ?? "Gast";
@@ -593,7 +593,7 @@ public sealed class DashboardController(
     // Admin und Verwaltung dürfen auch Einträge anderer Betreuenden korrigieren;
     // eine einfache Betreuungskraft nur die eigenen.
     private bool CanEditForeignCourseRecords =>
-        User.IsInRole("Admin") || User.IsInRole("Verwaltung");
+        User.IsInRole(DashboardRoles.Admin) || User.IsInRole(DashboardRoles.Verwaltung);
 
     [HttpGet("kursdoku")]
     public async Task<IActionResult> CourseRecords(

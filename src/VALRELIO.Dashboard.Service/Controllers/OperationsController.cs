@@ -254,7 +254,7 @@ public sealed class OperationsController : Controller
     }
 
     // Ohne Rollenangabe gilt Verwaltung.
-    private string CurrentRole => User.FindFirstValue(ClaimTypes.Role) ?? "Verwaltung";
+    private string CurrentRole => User.FindFirstValue(ClaimTypes.Role) ?? DashboardRoles.Verwaltung;
 
     private string CurrentName => User.Identity?.Name?.Trim() ?? "Gast";
 
@@ -263,7 +263,7 @@ public sealed class OperationsController : Controller
     private bool IsRealUser => (User.Identity?.IsAuthenticated ?? false) && !IsGuest;
 
     private bool CanSeeContacts => IsRealUser
-                                   && (User.IsInRole("Admin") || User.IsInRole("Verwaltung"));
+                                   && (User.IsInRole(DashboardRoles.Admin) || User.IsInRole(DashboardRoles.Verwaltung));
 
     private bool CanEditPickup => CanSeeContacts && IsRealUser;
 }

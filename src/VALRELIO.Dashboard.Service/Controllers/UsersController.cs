@@ -124,7 +124,7 @@ namespace VALRELIO.Dashboard.Service.Controllers
             }
 
             // Never downgrade the last admin away.
-            if (IsLastAdmin(users, target) && selectedRole != "Admin")
+            if (IsLastAdmin(users, target) && selectedRole != DashboardRoles.Admin)
             {
                 return Back(false, $"„{target.LoginName}“ ist das einzige Konto mit der Rolle Admin. Legen Sie zuerst einen weiteren Admin an, bevor Sie die Rolle ändern.", keepEditorOpenFor: userId);
             }
@@ -236,7 +236,7 @@ namespace VALRELIO.Dashboard.Service.Controllers
         }
 
         private static bool IsLastAdmin(System.Collections.Generic.IReadOnlyList<DashboardUserSummary> users, DashboardUserSummary user)
-            => user.Role == "Admin" && users.Count(u => u.Role == "Admin") <= 1;
+            => user.Role == DashboardRoles.Admin && users.Count(u => u.Role == DashboardRoles.Admin) <= 1;
 
         /// <summary>
         /// Null when the password is acceptable; otherwise a message that can be shown as-is.

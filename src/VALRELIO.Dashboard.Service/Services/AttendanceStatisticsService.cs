@@ -2,6 +2,7 @@ using System.Data.Common;
 using VALRELIO.Dashboard.Service.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Options;
+using VALRELIO.Types;
 
 namespace VALRELIO.Dashboard.Service.Services;
 
@@ -315,17 +316,17 @@ public sealed class AttendanceStatisticsService : IAttendanceStatisticsService
 				.Select(g =>
 				{
 					List<ArchiveRow> list = g.Select(p => p.Row).ToList();
-					int present = list.Count(r => r.Status == 0);
-					int allowed = list.Count(r => r.Status == 2);
-					int absent = list.Count(r => r.Status == 1);
+					int present = list.Count(r => r.Status == (int)AttendanceStatus.PRESENT);
+					int pickedUp = list.Count(r => r.Status == (int)AttendanceStatus.PICKED_UP);
+					int absent = list.Count(r => r.Status == (int)AttendanceStatus.ABSENT);
 					return new AttendanceStatisticsGroupRow(
 							g.Key,
 							RecordedDays: list.Select(r => r.Date).Distinct().Count(),
 							EntryCount: list.Count,
 							PresentCount: present,
-							PickedUpCount: allowed,
+							PickedUpCount: pickedUp,
 							AbsentCount: absent,
-							PresentRate: Rate(present + allowed, list.Count));
+							PresentRate: Rate(present + pickedUp, list.Count));
 				})
 				.OrderBy(r => r.GroupName)
 				.ToList();
@@ -333,7 +334,7 @@ public sealed class AttendanceStatisticsService : IAttendanceStatisticsService
 
 	private static bool IsPresent(int status)
 	{
-		return status == 0 || status == 2;
+		return status == (int)AttendanceStatus.PRESENT || status == (int)AttendanceStatus.PICKED_UP;
 	}
 
 	private static double Rate(int present, int total)

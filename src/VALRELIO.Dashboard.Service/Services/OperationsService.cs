@@ -42,9 +42,9 @@ public sealed class OperationsService : IOperationsService
             async (ctx, today) =>
             {
                 var snapshot = await LoadSnapshotAsync(ctx, today, cancellationToken);
-                var betreuungOnly = string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase);
-                var canWrite = string.Equals(role, "Admin", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(role, "Verwaltung", StringComparison.OrdinalIgnoreCase);
+                var betreuungOnly = string.Equals(role, DashboardRoles.Betreuung, StringComparison.OrdinalIgnoreCase);
+                var canWrite = string.Equals(role, DashboardRoles.Admin, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(role, DashboardRoles.Verwaltung, StringComparison.OrdinalIgnoreCase);
 
                 var groups = FilterGroups(snapshot.Groups, displayName, betreuungOnly);
                 var matchedTeacher = snapshot.Teachers.FirstOrDefault(t => TeacherMatches(t, displayName));
@@ -76,7 +76,7 @@ public sealed class OperationsService : IOperationsService
             async (ctx, today) =>
             {
                 var snapshot = await LoadSnapshotAsync(ctx, today, cancellationToken);
-                var betreuungOnly = string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase);
+                var betreuungOnly = string.Equals(role, DashboardRoles.Betreuung, StringComparison.OrdinalIgnoreCase);
                 HashSet<int>? allowed = null;
 
                 if (betreuungOnly)
@@ -113,7 +113,7 @@ public sealed class OperationsService : IOperationsService
             async (ctx, today) =>
             {
                 var snapshot = await LoadSnapshotAsync(ctx, today, cancellationToken);
-                var betreuungOnly = string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase);
+                var betreuungOnly = string.Equals(role, DashboardRoles.Betreuung, StringComparison.OrdinalIgnoreCase);
 
                 if (betreuungOnly)
                 {
@@ -183,17 +183,17 @@ public sealed class OperationsService : IOperationsService
                     student.Id,
                     StudentName(student),
                     student.SchoolClass?.Name ?? "-",
-                    EmptyToNull(student.AddInfo),
-                    canSeeContacts ? EmptyToNull(student.Email) : null,
+                    TrimToNull(student.AddInfo),
+                    canSeeContacts ? TrimToNull(student.Email) : null,
                     ParentEmailHelper.HasAnyValid(student.Email),
                     !string.IsNullOrWhiteSpace(student.OnlineRegistrationCode),
                     student.IsBusChild,
-                    EmptyToNull(student.BusInfo),
+                    TrimToNull(student.BusInfo),
                     statusKey,
                     statusLabel,
-                    EmptyToNull(attendance?.Reason),
-                    EmptyToNull(attendance?.EventTime),
-                    EmptyToNull(dayNote),
+                    TrimToNull(attendance?.Reason),
+                    TrimToNull(attendance?.EventTime),
+                    TrimToNull(dayNote),
                     planToday,
                     enrolled,
                     pickups ?? Array.Empty<AttendancePickupContact>(),
@@ -320,7 +320,7 @@ public sealed class OperationsService : IOperationsService
                         s.Id,
                         StudentName(s),
                         s.SchoolClass?.Name ?? "-",
-                        EmptyToNull(s.Email),
+                        TrimToNull(s.Email),
                         ParentEmailHelper.HasAnyValid(s.Email)))
                     .ToList();
 
@@ -455,7 +455,7 @@ public sealed class OperationsService : IOperationsService
             async (ctx, today) =>
             {
                 var snapshot = await LoadSnapshotAsync(ctx, today, cancellationToken);
-                var betreuungOnly = string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase);
+                var betreuungOnly = string.Equals(role, DashboardRoles.Betreuung, StringComparison.OrdinalIgnoreCase);
                 var groups = FilterGroups(snapshot.Groups, displayName, betreuungOnly);
                 var sections = new List<ListSectionViewModel>();
 
@@ -647,7 +647,7 @@ public sealed class OperationsService : IOperationsService
                 var snapshot = await LoadSnapshotAsync(ctx, today, cancellationToken);
                 var rows = snapshot.Students.Select(s =>
                 {
-                    var code = EmptyToNull(s.OnlineRegistrationCode);
+                    var code = TrimToNull(s.OnlineRegistrationCode);
                     var hasEmail = ParentEmailHelper.HasAnyValid(s.Email);
                     return new CodesHealthRowViewModel(
                         s.Id,
@@ -657,7 +657,7 @@ public sealed class OperationsService : IOperationsService
                         hasEmail,
                         code,
                         DailyChoiceUrl(s),
-                        EmptyToNull(s.Email));
+                        TrimToNull(s.Email));
                 }).OrderBy(r => r.SchoolClass).ThenBy(r => r.StudentName).ToList();
 
                 var onlyCode = rows.Where(r => !r.HasCode).ToList();
@@ -1303,9 +1303,9 @@ public sealed class OperationsService : IOperationsService
                     g => (IReadOnlyList<AttendancePickupContact>)g
                         .Select(p => new AttendancePickupContact(
                             p.Name,
-                            EmptyToNull(p.Relationship),
-                            EmptyToNull(p.Phone),
-                            EmptyToNull(p.Note)))
+                            TrimToNull(p.Relationship),
+                            TrimToNull(p.Phone),
+                            TrimToNull(p.Note)))
                         .ToList());
         }
         catch
@@ -1431,8 +1431,8 @@ public sealed class OperationsService : IOperationsService
             GetSchoolName(),
             DateTime.Now,
             role,
-            string.Equals(role, "Betreuung", StringComparison.OrdinalIgnoreCase),
-            string.Equals(role, "Admin", StringComparison.OrdinalIgnoreCase) || string.Equals(role, "Verwaltung", StringComparison.OrdinalIgnoreCase),
+            string.Equals(role, DashboardRoles.Betreuung, StringComparison.OrdinalIgnoreCase),
+            string.Equals(role, DashboardRoles.Admin, StringComparison.OrdinalIgnoreCase) || string.Equals(role, DashboardRoles.Verwaltung, StringComparison.OrdinalIgnoreCase),
             displayName,
             null,
             false,
@@ -1528,9 +1528,6 @@ public sealed class OperationsService : IOperationsService
         return gd == offeringDay;
     }
 
-    private static string? EmptyToNull(string? value) =>
-        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-
     private static string? TrimToNull(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
@@ -1571,7 +1568,7 @@ public sealed class OperationsService : IOperationsService
         if (testMode)
         {
             sb.Append("<p style='background:#fff4e5;border:1px solid #ef7d00;padding:10px 12px;border-radius:8px'>");
-            sb.Append("<strong>Testmodus</strong> – diese Nachricht wäre an ").Append(WebUtility(student.Email)).Append(" gegangen.</p>");
+            sb.Append("<strong>Testmodus</strong> – diese Nachricht wäre an ").Append(HtmlEncode(student.Email)).Append(" gegangen.</p>");
         }
 
         sb.Append("<p>").Append(ToHtml(body)).Append("</p>");
@@ -1579,7 +1576,7 @@ public sealed class OperationsService : IOperationsService
         sb.Append("<p style='margin:0 0 8px;color:#c62828;font-weight:800'>Ausfall am ")
             .Append(date.ToString("dddd, dd.MM.yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE")))
             .Append("</p>");
-        sb.Append("<p style='margin:0'>Angebot: <strong>").Append(WebUtility(title)).Append("</strong> (").Append(WebUtility(offering.Acronym)).Append(")</p>");
+        sb.Append("<p style='margin:0'>Angebot: <strong>").Append(HtmlEncode(title)).Append("</strong> (").Append(HtmlEncode(offering.Acronym)).Append(")</p>");
         sb.Append("</div>");
 
         if (!string.IsNullOrWhiteSpace(extra))
@@ -1596,11 +1593,11 @@ public sealed class OperationsService : IOperationsService
 
     private static string ToHtml(string text)
     {
-        var encoded = WebUtility(text);
+        var encoded = HtmlEncode(text);
         return encoded.Replace("\n", "<br/>", StringComparison.Ordinal).Replace("**", "", StringComparison.Ordinal);
     }
 
-    private static string WebUtility(string? value) => System.Net.WebUtility.HtmlEncode(value ?? "");
+    private static string HtmlEncode(string? value) => System.Net.WebUtility.HtmlEncode(value ?? "");
 
     private sealed record Snapshot(
         List<Student> Students,
