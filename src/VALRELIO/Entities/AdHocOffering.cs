@@ -210,12 +210,12 @@ namespace VALRELIO.Entities
             // Looks up the DescriptionAttribute on the enum member named by Day. GetMember(...)[0]
             // throws if Day holds a value with no named member, and First() throws if that member
             // lacks the attribute.
-            string DescriptionDay = typeof(Day).GetMember(Day.ToString())[0].
+            string dayDescription = typeof(Day).GetMember(Day.ToString())[0].
                 GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).
                             OfType<System.ComponentModel.DescriptionAttribute>().
                             First().Description;
             // Yields the trimmed acronym followed by the day description in parentheses.
-            return string.Format("{0} ({1})", Acronym, DescriptionDay);
+            return string.Format("{0} ({1})", Acronym, dayDescription);
         }
     }
 }
