@@ -117,10 +117,10 @@ namespace VALRELIO.Persistence
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 _logger.LogInformation("Starte Datenladen aus Datenbank...");
 
-                // WebDAV-Connection-Layer vor dem Laden einmalig neu aufbauen (#629).
+                // WebDAV-Connection-Layer vor dem Laden einmalig neu aufbauen.
                 await _context.CycleWebDavConnectionAsync(_logger);
 
-                // Clear ChangeTracker to ensure fresh data from database (#545)
+                // Clear ChangeTracker to ensure fresh data from database
                 _context.ChangeTracker.Clear();
                 _logger.LogDebug("Change-Tracker geleert für frisches Laden");
 
@@ -213,11 +213,11 @@ namespace VALRELIO.Persistence
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                     _logger.LogInformation("🔄 Lade {EntityType} aus Datenbank...", typeof(T).Name);
 
-                    // Discard pending local changes (#543) so that a later SaveChanges does not
+                    // Discard pending local changes so that a later SaveChanges does not
                     // write stale tracked state back over the freshly loaded rows.
                     _context.DetachPendingChanges();
 
-                    // WebDAV-Connection-Layer vor dem Laden einmalig neu aufbauen (#629).
+                    // WebDAV-Connection-Layer vor dem Laden einmalig neu aufbauen.
                     await _context.CycleWebDavConnectionAsync(_logger);
 
                     // Detach all tracked entities of this type to avoid stale data
@@ -294,7 +294,7 @@ namespace VALRELIO.Persistence
 
         /// <summary>
         /// Runs an action with EF Core change detection temporarily disabled. Client-side rewiring
-        /// only fixes CLR navigation properties and must not mark tracked entities as Modified (#545).
+        /// only fixes CLR navigation properties and must not mark tracked entities as Modified.
         /// </summary>
         private void WithoutAutoDetect(Action action)
         {
@@ -335,7 +335,7 @@ namespace VALRELIO.Persistence
 
         /// <summary>
         /// Setzt Participation.Offering-Navigation auf dasselbe gecachte Offering-Objekt wie
-        /// OfferingsCollection, identifiziert ueber OfferingId (#532).
+        /// OfferingsCollection, identifiziert ueber OfferingId.
         /// </summary>
         private static void RewireParticipationOfferings(
             IEnumerable<Participation>? participations,
@@ -356,7 +356,7 @@ namespace VALRELIO.Persistence
 
         /// <summary>
         /// Haengt SchoolClass-Navigationen der getrackten Entities auf dieselben Instanzen um,
-        /// auf die SchoolClassesCollection zeigt (#526).
+        /// auf die SchoolClassesCollection zeigt.
         /// </summary>
         private void RewireSchoolClassNavigations(List<SchoolClass> schoolClasses)
         {
@@ -516,7 +516,7 @@ namespace VALRELIO.Persistence
         {
             try
             {
-                // Retry on transient SQLite errors (#528).
+                // Retry on transient SQLite errors.
                 var result = await SqliteRetryHelper.ExecuteWithRetryAsync(
                     () => _context.SaveChangesAsync(),
                     _logger);
