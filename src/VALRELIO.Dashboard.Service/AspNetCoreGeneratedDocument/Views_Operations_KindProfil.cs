@@ -89,7 +89,7 @@ namespace AspNetCoreGeneratedDocument
             // Only Monday to Friday get columns. The short name is the column heading, and the
             // long German name must exactly equal an offering's Day value for that offering to
             // appear in the column.
-            var LaufkarteDays = new (string Short, string Long)[]
+            var laufkarteDays = new (string Short, string Long)[]
             {
                 ("Mo", "Montag"), ("Di", "Dienstag"), ("Mi", "Mittwoch"),
                 ("Do", "Donnerstag"), ("Fr", "Freitag")
@@ -422,7 +422,7 @@ namespace AspNetCoreGeneratedDocument
                 WriteAttributeValue(" ", 10179, Math.Max(laufkarteSlots.Count, 1), 10180, 36, false);
                 EndWriteAttribute();
                 WriteLiteral(" role=\"table\" aria-label=\"Laufkarte\">\n");
-                foreach (var day in LaufkarteDays)
+                foreach (var day in laufkarteDays)
                 {
                     // The Day match is an exact, case-sensitive string comparison against the long
                     // German name.
