@@ -67,7 +67,7 @@ public sealed class AttendanceService : IAttendanceService
 
         try
         {
-            var model = await DashboardDatabaseAccess.RunWithConfiguredIdentityAsync(options, databasePath, async () =>
+            return await DashboardDatabaseAccess.RunWithConfiguredIdentityAsync(options, databasePath, async () =>
             {
                 if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath))
                 {
@@ -207,8 +207,6 @@ public sealed class AttendanceService : IAttendanceService
                     UnselectedAdHocCount: adHocTotalCount,
                     Children: rows);
             });
-
-            return model;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

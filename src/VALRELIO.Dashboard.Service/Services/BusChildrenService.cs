@@ -109,7 +109,7 @@ public sealed class BusChildrenService : IBusChildrenService
     {
         var optionsBuilder = new DbContextOptionsBuilder<ApplicationDbContext>();
         optionsBuilder.UseSqlite(DashboardDatabaseAccess.BuildConnectionString(databasePath));
-        return new ApplicationDbContext(optionsBuilder.Options, (ILogger<ApplicationDbContext>?)null);
+        return new ApplicationDbContext(optionsBuilder.Options, null);
     }
 
     private BusChildrenOverviewViewModel EmptyOverview(bool databaseAvailable)

@@ -51,7 +51,7 @@ public sealed class DashboardUserStore
         {
             // Alle Datenbankzugriffe (Pruefung und Lesen) laufen unter der konfigurierten
             // Windows-Identitaet als DatabaseUsername unter Wasser.
-            DashboardUser? user = await DashboardDatabaseAccess.RunWithConfiguredIdentityAsync(
+            return await DashboardDatabaseAccess.RunWithConfiguredIdentityAsync(
                 options, databasePath, async () =>
                 {
                     if (!File.Exists(databasePath))
@@ -94,8 +94,6 @@ public sealed class DashboardUserStore
                         reader.GetString(3),
                         reader.GetString(4));
                 });
-
-            return user;
         }
         catch (SqliteException exception) when (exception.SqliteErrorCode == 1) // table missing
         {
