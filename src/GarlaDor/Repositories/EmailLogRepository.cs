@@ -9,29 +9,29 @@ using System.Threading.Tasks;
 namespace GarlaDor.Repositories
 {
     /// <summary>
-    /// Repositorio para gestionar los registros de correos enviados en el sistema GTP.
-    /// Proporciona métodos para crear y consultar registros de envío de correos con información de éxito/error.
+    /// Repository für die Protokolleinträge der im GTP-System versendeten E-Mails.
+    /// Bietet Methoden zum Anlegen und Abfragen von Versandeinträgen mit Erfolgs-/Fehlerangabe.
     /// </summary>
     public class EmailLogRepository : IEmailLogRepository
     {
         private readonly ApplicationDbContext _context;
 
         /// <summary>
-        /// Inicializa una nueva instancia del repositorio de registros de correos.
+        /// Initialisiert eine neue Instanz des E-Mail-Protokoll-Repositorys.
         /// </summary>
-        /// <param name="context">Contexto de base de datos de la aplicación.</param>
-        /// <exception cref="ArgumentNullException">Se lanza cuando el contexto es nulo.</exception>
+        /// <param name="context">Datenbankkontext der Anwendung.</param>
+        /// <exception cref="ArgumentNullException">Wird ausgelöst, wenn der Kontext null ist.</exception>
         public EmailLogRepository(ApplicationDbContext context)
         {
             _context = context ?? throw new ArgumentNullException(nameof(context));
         }
 
         /// <summary>
-        /// Agrega un nuevo registro de correo al historial.
+        /// Fügt dem Verlauf einen neuen E-Mail-Eintrag hinzu.
         /// </summary>
-        /// <param name="emailLog">Registro de correo a agregar.</param>
-        /// <returns>Registro de correo agregado.</returns>
-        /// <exception cref="ArgumentNullException">Se lanza cuando emailLog es nulo.</exception>
+        /// <param name="emailLog">Hinzuzufügender E-Mail-Eintrag.</param>
+        /// <returns>Der hinzugefügte E-Mail-Eintrag.</returns>
+        /// <exception cref="ArgumentNullException">Wird ausgelöst, wenn emailLog null ist.</exception>
         public async Task<EmailLog> AddAsync(EmailLog emailLog)
         {
             if (emailLog == null)
@@ -44,9 +44,9 @@ namespace GarlaDor.Repositories
         }
 
         /// <summary>
-        /// Obtiene todos los registros de correos.
+        /// Liefert alle E-Mail-Einträge.
         /// </summary>
-        /// <returns>Colección de registros de correos ordenados por fecha de envío descendente.</returns>
+        /// <returns>E-Mail-Einträge, absteigend nach Versanddatum sortiert.</returns>
         public async Task<IEnumerable<EmailLog>> GetAllAsync()
         {
             return await _context.EmailLogs
@@ -56,11 +56,11 @@ namespace GarlaDor.Repositories
         }
 
         /// <summary>
-        /// Obtiene registros de correos dentro de un rango de fechas.
+        /// Liefert die E-Mail-Einträge eines Datumsbereichs.
         /// </summary>
-        /// <param name="from">Fecha de inicio (inclusive).</param>
-        /// <param name="to">Fecha de fin (inclusive).</param>
-        /// <returns>Colección de registros de correos en el rango especificado, ordenados por fecha de envío descendente.</returns>
+        /// <param name="from">Anfangsdatum (einschließlich).</param>
+        /// <param name="to">Enddatum (einschließlich).</param>
+        /// <returns>E-Mail-Einträge im angegebenen Bereich, absteigend nach Versanddatum sortiert.</returns>
         public async Task<IEnumerable<EmailLog>> GetByDateRangeAsync(DateTime from, DateTime to)
         {
             return await _context.EmailLogs
@@ -71,10 +71,10 @@ namespace GarlaDor.Repositories
         }
 
         /// <summary>
-        /// Obtiene registros de correos para un estudiante específico.
+        /// Liefert die E-Mail-Einträge eines Kindes.
         /// </summary>
-        /// <param name="studentId">Identificador del estudiante.</param>
-        /// <returns>Colección de registros de correos del estudiante ordenados por fecha de envío descendente.</returns>
+        /// <param name="studentId">Id des Kindes.</param>
+        /// <returns>E-Mail-Einträge des Kindes, absteigend nach Versanddatum sortiert.</returns>
         public async Task<IEnumerable<EmailLog>> GetByStudentIdAsync(int studentId)
         {
             return await _context.EmailLogs
@@ -85,27 +85,27 @@ namespace GarlaDor.Repositories
         }
 
         /// <summary>
-        /// Obtiene el número de correos enviados exitosamente.
+        /// Liefert die Anzahl der erfolgreich versendeten E-Mails.
         /// </summary>
-        /// <returns>Cantidad de correos enviados exitosamente.</returns>
+        /// <returns>Anzahl der erfolgreich versendeten E-Mails.</returns>
         public async Task<int> GetSuccessCountAsync()
         {
             return await _context.EmailLogs.Where(e => e.Success).CountAsync();
         }
 
         /// <summary>
-        /// Obtiene el número de correos que fallaron al enviarse.
+        /// Liefert die Anzahl der E-Mails, deren Versand fehlschlug.
         /// </summary>
-        /// <returns>Cantidad de correos que fallaron al enviarse.</returns>
+        /// <returns>Anzahl der E-Mails, deren Versand fehlschlug.</returns>
         public async Task<int> GetErrorCountAsync()
         {
             return await _context.EmailLogs.Where(e => !e.Success).CountAsync();
         }
 
         /// <summary>
-        /// Elimina registros de correos más antiguos que la fecha indicada.
+        /// Löscht E-Mail-Einträge, die älter als das angegebene Datum sind.
         /// </summary>
-        /// <param name="date">Fecha límite para eliminar registros.</param>
+        /// <param name="date">Stichtag für das Löschen.</param>
         public async Task DeleteOlderThanAsync(DateTime date)
         {
             var logsToDelete = await _context.EmailLogs

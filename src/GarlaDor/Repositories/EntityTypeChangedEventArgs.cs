@@ -3,17 +3,17 @@ using System;
 namespace GarlaDor.Repositories
 {
     /// <summary>
-    /// Proporciona datos para el evento EntityTypeChanged que notifica cambios en entidades del sistema.
+    /// Daten des Ereignisses EntityTypeChanged, das Änderungen an den Entitäten meldet.
     /// </summary>
     public class EntityTypeChangedEventArgs : EventArgs
     {
         /// <summary>
-        /// Tipo de entidad que fue modificada.
+        /// Typ der geänderten Entität.
         /// </summary>
         public required Type EntityType { get; set; }
 
         /// <summary>
-        /// Tipo de operación realizada: "Add", "Update" o "Delete".
+        /// Art der Änderung: "Add", "Update" oder "Delete".
         /// </summary>
         public required string Operation { get; set; }
     }

@@ -9,45 +9,45 @@ using Microsoft.Extensions.Logging;
 namespace GarlaDor.Repositories
 {
 	/// <summary>
-	/// Repositorio para gestionar las etiquetas personalizadas de tipos de ofertamiento.
-	/// Proporciona métodos para obtener y actualizar el conjunto primario de etiquetas.
+	/// Repository für die eigenen Bezeichnungen der Angebotstypen.
+	/// Bietet Methoden zum Lesen und Aktualisieren des primären Bezeichnungssatzes.
 	/// </summary>
 	public class OfferingTypeLabelsRepository : Repository<OfferingTypeLabels, ApplicationDbContext>
 	{
 		/// <summary>
-		/// Inicializa una nueva instancia del repositorio de etiquetas de tipos de ofertamiento.
+		/// Initialisiert eine neue Instanz des Repositorys für Angebotstyp-Bezeichnungen.
 		/// </summary>
-		/// <param name="context">Contexto de base de datos de la aplicación.</param>
-		/// <param name="logger">Logger para registrar operaciones.</param>
+		/// <param name="context">Datenbankkontext der Anwendung.</param>
+		/// <param name="logger">Logger für die Protokollierung.</param>
 		public OfferingTypeLabelsRepository(ApplicationDbContext context, ILogger<Repository<OfferingTypeLabels, ApplicationDbContext>>? logger)
 			: base(context, logger)
 		{
 		}
 
 		/// <summary>
-		/// Obtiene el conjunto primario de etiquetas personalizadas para el sistema de cálculo de ofertamiento.
-		/// Este conjunto se utiliza como base para todos los cálculos del sistema.
+		/// Liefert den primären Satz eigener Bezeichnungen für die Angebotsberechnung.
+		/// Dieser Satz ist die Grundlage aller Berechnungen.
 		/// </summary>
-		/// <returns>Conjunto primario de etiquetas personalizadas, o null si no existe.</returns>
+		/// <returns>Der primäre Bezeichnungssatz oder null, wenn keiner existiert.</returns>
 		public async Task<OfferingTypeLabels?> GetPrimaryAsync()
 		{
 			return await _dbSet.FirstOrDefaultAsync(l => l.IsPrimary);
 		}
 
 		/// <summary>
-		/// Actualiza el conjunto primario de etiquetas personalizadas.
-		/// Si no existe un conjunto primario, crea uno nuevo. Si existe, actualiza las etiquetas existentes.
+		/// Aktualisiert den primären Satz eigener Bezeichnungen.
+		/// Gibt es noch keinen primären Satz, wird einer angelegt; sonst werden die vorhandenen Bezeichnungen aktualisiert.
 		/// </summary>
-		/// <param name="labels">Nuevas etiquetas personalizadas a establecer como primarias.</param>
-		/// <returns>Tarea que representa la operación asíncrona de actualización.</returns>
+		/// <param name="labels">Neue Bezeichnungen, die primär werden sollen.</param>
+		/// <returns>Task der asynchronen Aktualisierung.</returns>
 		public async Task UpdatePrimaryAsync(OfferingTypeLabels labels)
 		{
 			var primary = await _dbSet.FirstOrDefaultAsync(l => l.IsPrimary);
 
-			// Caso 1: Ya existe un registro primario y es el mismo que estamos actualizando
+			// Fall 1: Ein primärer Eintrag existiert und ist der zu aktualisierende
 			if (primary != null && primary.Id == labels.Id)
 			{
-				// Actualizar las etiquetas existentes
+				// Vorhandene Bezeichnungen aktualisieren
 				primary.GroupUntil13Label = labels.GroupUntil13Label;
 				primary.LunchLabel = labels.LunchLabel;
 				primary.LearnTimeLabel = labels.LearnTimeLabel;
@@ -55,40 +55,40 @@ namespace GarlaDor.Repositories
 				primary.LastUpdated = DateTime.Now;
 				primary.IsPrimary = true;
 
-				// Marcar como modificado en el contexto
+				// Im Kontext als geändert markieren
 				_context.Entry(primary).State = EntityState.Modified;
 			}
-			// Caso 2: No existe un registro primario
+			// Fall 2: Es gibt keinen primären Eintrag
 			else if (primary == null)
 			{
-				// Configurar como primario y agregar a la base de datos
+				// Als primär markieren und der Datenbank hinzufügen
 				labels.IsPrimary = true;
 				labels.LastUpdated = DateTime.Now;
 				await _dbSet.AddAsync(labels);
 			}
-			// Caso 3: Existe un registro primario pero es diferente al que estamos actualizando
+			// Fall 3: Ein anderer Eintrag ist primär
 			else
 			{
-				// Quitar la marca de primario del registro actual
+				// Primär-Markierung des bisherigen Eintrags entfernen
 				primary.IsPrimary = false;
 
-				// Configurar el nuevo registro como primario
+				// Den neuen Eintrag als primär markieren
 				labels.IsPrimary = true;
 				labels.LastUpdated = DateTime.Now;
 
 				if (labels.Id > 0)
 				{
-					// Es un registro existente que estamos marcando como primario
+					// Ein vorhandener Eintrag wird primär
 					_context.Entry(labels).State = EntityState.Modified;
 				}
 				else
 				{
-					// Es un nuevo registro
+					// Ein neuer Eintrag
 					await _dbSet.AddAsync(labels);
 				}
 			}
 
-			// Guardar todos los cambios
+			// Alle Änderungen speichern
 			await _context.SaveChangesAsync();
 		}
 	}

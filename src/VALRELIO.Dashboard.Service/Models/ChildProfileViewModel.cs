@@ -1,7 +1,7 @@
 namespace VALRELIO.Dashboard.Service.Models;
 
 /// <summary>
-/// Vybraná aktivita pro konkrétní den.
+/// Die für einen Tag gewählte Aktivität (Tageswahl).
 /// </summary>
 public sealed record ChildDailySelectionViewModel(
     string? Acronym,
@@ -14,7 +14,7 @@ public sealed record ChildDailySelectionViewModel(
 );
 
 /// <summary>
-/// View model pro profil dítěte.
+/// View model des Kinderprofils.
 /// </summary>
 public sealed record ChildProfileViewModel(
     string SchoolName,
