@@ -109,7 +109,7 @@ public sealed class BusChildrenService : IBusChildrenService
     {
         var optionsBuilder = new DbContextOptionsBuilder<ApplicationDbContext>();
         optionsBuilder.UseSqlite(DashboardDatabaseAccess.BuildConnectionString(databasePath));
-        return new ApplicationDbContext(optionsBuilder.Options, null);
+        return new ApplicationDbContext(optionsBuilder.Options);
     }
 
     private BusChildrenOverviewViewModel EmptyOverview(bool databaseAvailable)
